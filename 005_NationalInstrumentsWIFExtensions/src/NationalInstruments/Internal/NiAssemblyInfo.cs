@@ -1,0 +1,19 @@
+namespace NationalInstruments.Internal
+{
+    /// <summary>
+    /// Holds the build version and the beta validity window of the assembly.
+    /// </summary>
+    internal static class NiAssemblyInfo
+    {
+        public const string Version = "13.0.0.49153";
+
+        internal static readonly System.DateTime ExpireDate = new System.DateTime(2013, 5, 15);
+        internal static readonly System.DateTime StartDate = new System.DateTime(2013, 1, 15);
+
+        public static bool IsBetaExpired()
+        {
+            System.DateTime now = System.DateTime.Now;
+            return now >= ExpireDate || now < StartDate;
+        }
+    }
+}
