@@ -6,7 +6,7 @@ using System.Net;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using DynamicNavigation;
+using NationalInstruments.DynamicNavigation;
 using NationalInstruments.Security.Authentication.Client;
 using NationalInstruments.WIF.Extensions.Console.Constants;
 using NationalInstruments.WIF.Extensions.Console.Models;

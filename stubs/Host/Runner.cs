@@ -1,0 +1,304 @@
+// The host runner: loads a module as the shell does (its App as Application.Current, then its
+// Startup or the page START), prints the screen as text and carries out the user's commands.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Navigation;
+using System.Windows.Threading;
+using NationalInstruments.Security.Authentication.Client;
+
+namespace Host
+{
+    public class Runner : IDisposable
+    {
+        private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(150);
+        private readonly List<string> _output = new List<string>();
+        private readonly Dispatcher _dispatcher = Deployment.Current.Dispatcher;
+        private UIElement _root;
+
+        public Runner(Uri server, string assemblyName, string start)
+        {
+            HttpRequests.Watch();
+            HostServices.Source = new Uri(server, "ClientBin/" + assemblyName + ".xap");
+            HostServices.Output = Print;
+            _dispatcher.Invoke(() =>
+            {
+                Assembly assembly = Assembly.Load(new AssemblyName(assemblyName));
+                Type appType = assembly.GetTypes().FirstOrDefault(t => typeof(Application).IsAssignableFrom(t));
+                Application app = appType != null ? (Application)Activator.CreateInstance(appType) : new Application();
+                if (start == null)
+                {
+                    app.RaiseStartup();
+                    _root = app.RootVisual;
+                }
+                else
+                {
+                    Type pageType = assembly.GetTypes().First(t => t.Name == start || t.FullName == start);
+                    _root = (UIElement)Activator.CreateInstance(pageType);
+                    Page page = _root as Page;
+                    if (page != null)
+                    {
+                        page.RaiseNavigatedTo(new NavigationEventArgs(page, new Uri("/" + start, UriKind.Relative)));
+                    }
+                }
+                (_root as FrameworkElement)?.RaiseLoaded();
+            });
+            Settle();
+        }
+
+        public void Dispose()
+        {
+            _dispatcher.Invoke(() =>
+            {
+                Application.Current?.RaiseExit();
+                DispatcherTimer.StopAll();
+                Application.Reset();
+                NIAuthenticator.Reset();
+            });
+            Settle();
+            HostServices.Output = Console.WriteLine;
+        }
+
+        /// <summary>Carries out one command line; answers what it printed.</summary>
+        public string Execute(string line)
+        {
+            string[] words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0)
+            {
+                return "";
+            }
+            string argument = words.Length > 1 ? words[1] : null;
+            string rest = words.Length > 2 ? words[2] : "";
+            switch (words[0])
+            {
+                case "show":
+                    return Screen() + TakeOutput();
+                case "wait":
+                    Thread.Sleep(int.Parse(argument));
+                    break;
+                case "login":
+                    SignIn(auth =>
+                    {
+                        auth.Username = argument;
+                        auth.Password = rest;
+                        auth.LoginAsync(null);
+                    });
+                    break;
+                case "logout":
+                    SignIn(auth => auth.LogoutAsync(null));
+                    break;
+                default:
+                    _dispatcher.Invoke(() => Act(words[0], argument, rest));
+                    break;
+            }
+            Settle();
+            return TakeOutput();
+        }
+
+        private void Act(string command, string name, string text)
+        {
+            FrameworkElement element = Find(name);
+            if (element == null)
+            {
+                Print("no element " + name + " on the screen");
+                return;
+            }
+            if (!IsEnabled(element))
+            {
+                Print(name + " is disabled");
+                return;
+            }
+            switch (command)
+            {
+                case "click":
+                    ((ButtonBase)element).PerformClick();
+                    break;
+                case "type":
+                    ((TextBox)element).Text = text;
+                    break;
+                case "check":
+                    ((ToggleButton)element).IsChecked = true;
+                    break;
+                case "uncheck":
+                    ((ToggleButton)element).IsChecked = false;
+                    break;
+                default:
+                    Print("unknown command " + command);
+                    break;
+            }
+        }
+
+        /// <summary>Signs in or out through the shell's sign-in client and waits for its answer.</summary>
+        private void SignIn(Action<NIAuthenticator> action)
+        {
+            NIAuthenticator auth = null;
+            _dispatcher.Invoke(() => auth = NIAuthenticator.Instance);
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                NIAuthenticator.PermissionsChangedEventHandler handler = (s, e) => done.Set();
+                NIAuthenticator.LoginCompletedEventHandler failed = (s, e) => done.Set();
+                auth.PermissionsChanged += handler;
+                auth.LoginCompleted += failed;
+                action(auth);
+                done.Wait(TimeSpan.FromSeconds(10));
+                auth.PermissionsChanged -= handler;
+                auth.LoginCompleted -= failed;
+            }
+        }
+
+        /// <summary>Waits until the UI thread and the web requests have been quiet for a moment.</summary>
+        public void Settle()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(20) && !(HttpRequests.InFlight == 0 && _dispatcher.IsIdleFor(Quiet)))
+            {
+                Thread.Sleep(10);
+            }
+        }
+
+        public string TakeOutput()
+        {
+            lock (_output)
+            {
+                string text = string.Concat(_output.Select(line => line + "\n"));
+                _output.Clear();
+                return text;
+            }
+        }
+
+        private void Print(string line)
+        {
+            lock (_output)
+            {
+                _output.Add(line);
+            }
+        }
+
+        /// <summary>The text that the named element shows, as the screen prints it.</summary>
+        public string Text(string name)
+        {
+            string text = null;
+            _dispatcher.Invoke(() => text = Find(name) == null ? null : TextOf(Find(name)));
+            return text;
+        }
+
+        /// <summary>The screen as text: a line an element that is shown.</summary>
+        public string Screen()
+        {
+            StringBuilder screen = new StringBuilder();
+            _dispatcher.Invoke(() =>
+            {
+                foreach (UIElement top in TopElements())
+                {
+                    Describe(top, 0, screen);
+                }
+            });
+            return screen.ToString();
+        }
+
+        private IEnumerable<UIElement> TopElements()
+        {
+            return _root == null ? Enumerable.Empty<UIElement>() : new[] { _root };
+        }
+
+        private static void Describe(UIElement element, int depth, StringBuilder screen)
+        {
+            if (element.Visibility == Visibility.Collapsed)
+            {
+                return;
+            }
+            string indent = new string(' ', depth * 2);
+            FrameworkElement framework = element as FrameworkElement;
+            screen.Append(indent).Append(element.GetType().Name);
+            if (framework != null && !string.IsNullOrEmpty(framework.Name))
+            {
+                screen.Append(" #").Append(framework.Name);
+            }
+            string text = TextOf(element);
+            if (text != null)
+            {
+                screen.Append(" \"").Append(text.Replace("\r", "").Replace("\n", "\n" + indent + "  | ")).Append('"');
+            }
+            ToggleButton toggle = element as ToggleButton;
+            if (toggle != null)
+            {
+                screen.Append(toggle.IsChecked == true ? " [x]" : " [ ]");
+            }
+            if (framework != null && !IsEnabled(framework))
+            {
+                screen.Append(" (disabled)");
+            }
+            foreach (ValidationError error in Validation.GetErrors(element))
+            {
+                screen.Append(" (error: ").Append(error.ErrorContent).Append(')');
+            }
+            screen.Append('\n');
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
+            {
+                Describe((UIElement)VisualTreeHelper.GetChild(element, i), depth + 1, screen);
+            }
+        }
+
+        private static string TextOf(UIElement element)
+        {
+            switch (element)
+            {
+                case TextBlock block:
+                    return block.Text;
+                case TextBox box:
+                    return box.Text;
+                case ContentControl content when content.Content != null && !(content.Content is UIElement):
+                    return content.Content.ToString();
+                case Page page when page.Title != null:
+                    return page.Title;
+            }
+            return null;
+        }
+
+        private static bool IsEnabled(FrameworkElement element)
+        {
+            for (DependencyObject e = element; e != null; e = VisualTreeHelper.GetParent(e))
+            {
+                if (e is Control control && !control.IsEnabled)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        private FrameworkElement Find(string name)
+        {
+            return TopElements().Select(top => Find(top, name)).FirstOrDefault(found => found != null);
+        }
+
+        private static FrameworkElement Find(UIElement element, string name)
+        {
+            if (element.Visibility == Visibility.Collapsed)
+            {
+                return null;
+            }
+            if (element is FrameworkElement framework && framework.Name == name)
+            {
+                return framework;
+            }
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
+            {
+                FrameworkElement found = Find((UIElement)VisualTreeHelper.GetChild(element, i), name);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,203 @@
+// Stand-in for the shell's sign-in client. Sign-in itself is not rebuilt: the client asks the target
+// (stubs/Target) for a session with a user name and password, and for that session's permissions;
+// the web requests it creates carry the session as a cookie.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Windows;
+
+namespace NationalInstruments.Security.Authentication.Client
+{
+    public class Permission
+    {
+        public Permission(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; private set; }
+    }
+
+    public class PermissionsChangedEventArgs : EventArgs
+    {
+        public PermissionsChangedEventArgs(Permission[] permissions)
+        {
+            Permissions = permissions;
+        }
+
+        public Permission[] Permissions { get; private set; }
+    }
+
+    public class LoginCompletedEventArgs : EventArgs
+    {
+        public LoginCompletedEventArgs(HttpStatusCode code, object userState)
+        {
+            Code = code;
+            UserState = userState;
+        }
+
+        public HttpStatusCode Code { get; private set; }
+        public object UserState { get; private set; }
+    }
+
+    public class LogoutCompletedEventArgs : EventArgs
+    {
+        public LogoutCompletedEventArgs(object userState)
+        {
+            UserState = userState;
+        }
+
+        public object UserState { get; private set; }
+    }
+
+    public class NIAuthenticator
+    {
+        /// <summary>The cookie that carries the session, as the target names it.</summary>
+        internal const string SessionCookie = "_appwebSessionId_";
+
+        private static NIAuthenticator _instance;
+        private string _session;
+
+        public delegate void LoginCompletedEventHandler(object sender, LoginCompletedEventArgs e);
+        public delegate void LogoutCompletedEventHandler(object sender, LogoutCompletedEventArgs e);
+        public delegate void PermissionsChangedEventHandler(object sender, PermissionsChangedEventArgs e);
+
+        public NIAuthenticator(Uri host)
+        {
+            Host = new Uri(host.GetLeftPart(UriPartial.Authority) + "/");
+            Permissions = new Permission[0];
+            try
+            {
+                Permissions = ReadPermissions(Send("GET", "login/permissions", null));
+            }
+            catch (WebException)
+            {
+                // A target that does not answer grants nothing.
+            }
+        }
+
+        /// <summary>The client of the target that served the plug-in.</summary>
+        public static NIAuthenticator Instance
+        {
+            get
+            {
+                if (_instance == null)
+                {
+                    _instance = new NIAuthenticator(Application.Current.Host.Source);
+                }
+                return _instance;
+            }
+        }
+
+        public Uri Host { get; private set; }
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public bool LoggedIn { get; private set; }
+        public Permission[] Permissions { get; private set; }
+
+        public event LoginCompletedEventHandler LoginCompleted;
+        public event LogoutCompletedEventHandler LogoutCompleted;
+        public event PermissionsChangedEventHandler PermissionsChanged;
+
+        /// <summary>A request to the target that carries this client's session.</summary>
+        public WebRequest CreateWebRequest(Uri requestUri)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(requestUri);
+            if (_session != null)
+            {
+                request.Headers[HttpRequestHeader.Cookie] = SessionCookie + "=" + _session;
+            }
+            return request;
+        }
+
+        /// <summary>Signs in with Username and Password; LoginCompleted tells how it went.</summary>
+        public void LoginAsync(object userState)
+        {
+            string body = "username=" + Uri.EscapeDataString(Username ?? "") + "&password=" + Uri.EscapeDataString(Password ?? "");
+            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            {
+                HttpStatusCode code = HttpStatusCode.OK;
+                try
+                {
+                    string[] lines = Send("POST", "login", body);
+                    _session = lines[0];
+                    LoggedIn = true;
+                    Permissions = ReadPermissions(lines.Skip(1).ToArray());
+                }
+                catch (WebException e)
+                {
+                    HttpWebResponse response = e.Response as HttpWebResponse;
+                    code = response == null ? HttpStatusCode.ServiceUnavailable : response.StatusCode;
+                    Password = null;
+                }
+                LoginCompleted?.Invoke(this, new LoginCompletedEventArgs(code, userState));
+                if (code == HttpStatusCode.OK)
+                {
+                    PermissionsChanged?.Invoke(this, new PermissionsChangedEventArgs(Permissions));
+                }
+            });
+        }
+
+        /// <summary>Ends the session; the permissions fall back to those of someone not signed in.</summary>
+        public void LogoutAsync(object userState)
+        {
+            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    Send("POST", "logout", "");
+                }
+                catch (WebException)
+                {
+                }
+                _session = null;
+                LoggedIn = false;
+                Username = null;
+                Password = null;
+                try
+                {
+                    Permissions = ReadPermissions(Send("GET", "login/permissions", null));
+                }
+                catch (WebException)
+                {
+                    Permissions = new Permission[0];
+                }
+                LogoutCompleted?.Invoke(this, new LogoutCompletedEventArgs(userState));
+                PermissionsChanged?.Invoke(this, new PermissionsChangedEventArgs(Permissions));
+            });
+        }
+
+        /// <summary>Forgets the client of the last module the host ran.</summary>
+        internal static void Reset()
+        {
+            _instance = null;
+        }
+
+        private static Permission[] ReadPermissions(string[] lines)
+        {
+            return lines.Where(line => line.Length > 0).Select(line => new Permission(line)).ToArray();
+        }
+
+        /// <summary>One call to the target's sign-in service; the answer's lines.</summary>
+        private string[] Send(string method, string path, string body)
+        {
+            WebRequest request = CreateWebRequest(new Uri(Host, path));
+            request.Method = method;
+            request.Timeout = 10000;
+            if (body != null)
+            {
+                request.ContentType = "application/x-www-form-urlencoded";
+                using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
+                {
+                    writer.Write(body);
+                }
+            }
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd().Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
+            }
+        }
+    }
+}

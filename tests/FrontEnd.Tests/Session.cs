@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Host;
+using Target;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FrontEnd.Tests
+{
+    /// <summary>A module started as the host runner starts it, against stubs/Target on a copy of its sample data.</summary>
+    public sealed class Session : IDisposable
+    {
+        public Session(string assembly, string start)
+        {
+            Data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "frontend-" + Guid.NewGuid().ToString("N"));
+            Copy(System.IO.Path.Combine(RepositoryRoot(), "stubs", "Target", "data"), Data);
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Target = TargetServer.Start(port, Data);
+            Runner = new Runner(new Uri("http://127.0.0.1:" + port + "/"), assembly, start);
+        }
+
+        public string Data { get; private set; }
+        public TargetServer Target { get; private set; }
+        public Runner Runner { get; private set; }
+
+        public string Do(string command)
+        {
+            return Runner.Execute(command);
+        }
+
+        /// <summary>Waits for a condition that timers or the target bring about, up to the given time.</summary>
+        public bool Until(Func<bool> condition, int milliseconds)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end)
+                {
+                    return false;
+                }
+                System.Threading.Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        public string Screen
+        {
+            get { return Runner.Screen(); }
+        }
+
+        public void Dispose()
+        {
+            Runner.Dispose();
+            Target.Dispose();
+            Directory.Delete(Data, true);
+        }
+
+        private static string RepositoryRoot()
+        {
+            string folder = AppContext.BaseDirectory;
+            while (!File.Exists(System.IO.Path.Combine(folder, "FrontEnd.slnx")))
+            {
+                folder = System.IO.Path.GetDirectoryName(folder);
+            }
+            return folder;
+        }
+
+        private static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+            {
+                File.Copy(file, System.IO.Path.Combine(to, System.IO.Path.GetFileName(file)));
+            }
+            foreach (string folder in Directory.GetDirectories(from))
+            {
+                Copy(folder, System.IO.Path.Combine(to, System.IO.Path.GetFileName(folder)));
+            }
+        }
+    }
+}
