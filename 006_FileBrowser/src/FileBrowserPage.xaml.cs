@@ -21,6 +21,7 @@ using FileBrowser.ViewModels;
 using FileBrowser.Comparers;
 using NationalInstruments.Web;
 using NationalInstruments.Security.Authentication.Client;
+using NationalInstruments.WIF.Utils;
 using System.Text;
 
 namespace FileBrowser

@@ -13,6 +13,11 @@ namespace NationalInstruments.Web
     public class FilesystemClient
     {
         /// <summary>
+        /// The response code a callback gets when the operation succeeded
+        /// </summary>
+        public const int ERROR_SUCCESS = (int)ErrorCode.NoError;
+
+        /// <summary>
         /// Filesystem client constructor using empty credentials
         /// </summary>
         /// <param name="factory">Webrequest factory.  Defaults to System.Net.WebRequest.Create</param>

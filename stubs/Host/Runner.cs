@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Navigation;
 using System.Windows.Threading;
@@ -19,14 +20,13 @@ namespace Host
 {
     public class Runner : IDisposable
     {
-        private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(150);
+        private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(100);
         private readonly List<string> _output = new List<string>();
         private readonly Dispatcher _dispatcher = Deployment.Current.Dispatcher;
         private UIElement _root;
 
         public Runner(Uri server, string assemblyName, string start)
         {
-            HttpRequests.Watch();
             HostServices.Source = new Uri(server, "ClientBin/" + assemblyName + ".xap");
             HostServices.Output = Print;
             _dispatcher.Invoke(() =>
@@ -60,6 +60,9 @@ namespace Host
             {
                 Application.Current?.RaiseExit();
                 DispatcherTimer.StopAll();
+                HostServices.OpenWindows.Clear();
+                HostServices.MessageBoxAnswers.Clear();
+                HostServices.FileAnswer = null;
                 Application.Reset();
                 NIAuthenticator.Reset();
             });
@@ -95,6 +98,12 @@ namespace Host
                 case "logout":
                     SignIn(auth => auth.LogoutAsync(null));
                     break;
+                case "file":
+                    HostServices.FileAnswer = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray();
+                    break;
+                case "answer":
+                    HostServices.MessageBoxAnswers.Enqueue((MessageBoxResult)Enum.Parse(typeof(MessageBoxResult), argument, true));
+                    break;
                 default:
                     _dispatcher.Invoke(() => Act(words[0], argument, rest));
                     break;
@@ -122,13 +131,41 @@ namespace Host
                     ((ButtonBase)element).PerformClick();
                     break;
                 case "type":
-                    ((TextBox)element).Text = text;
+                    ((TextBox)element).Text = text.Replace("\\n", "\n");
                     break;
                 case "check":
                     ((ToggleButton)element).IsChecked = true;
                     break;
                 case "uncheck":
                     ((ToggleButton)element).IsChecked = false;
+                    break;
+                case "expand":
+                    ((TreeViewItem)element).IsExpanded = true;
+                    break;
+                case "select":
+                    ((Control)element).Focus();
+                    Select(element, text.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                    break;
+                case "dblclick":
+                    element.RaiseMouseLeftButtonDown(new MouseButtonEventArgs());
+                    element.RaiseMouseLeftButtonUp(new MouseButtonEventArgs());
+                    element.RaiseMouseLeftButtonDown(new MouseButtonEventArgs());
+                    element.RaiseMouseLeftButtonUp(new MouseButtonEventArgs());
+                    break;
+                case "edit":
+                    DataGrid grid = (DataGrid)element;
+                    if (grid.Editor != null || grid.BeginEdit())
+                    {
+                        ((TextBox)Find(grid.Editor, e => e is TextBox)).Text = text;
+                        grid.CommitEdit();
+                    }
+                    break;
+                case "key":
+                    ((Control)element).Focus();
+                    string[] keys = text.Split(' ');
+                    Keyboard.Modifiers = keys.Contains("ctrl") ? ModifierKeys.Control : ModifierKeys.None;
+                    element.RaiseKeyDown(new KeyEventArgs((Key)Enum.Parse(typeof(Key), keys[0], true)));
+                    Keyboard.Modifiers = ModifierKeys.None;
                     break;
                 default:
                     Print("unknown command " + command);
@@ -158,7 +195,7 @@ namespace Host
         public void Settle()
         {
             Stopwatch watch = Stopwatch.StartNew();
-            while (watch.Elapsed < TimeSpan.FromSeconds(20) && !(HttpRequests.InFlight == 0 && _dispatcher.IsIdleFor(Quiet)))
+            while (watch.Elapsed < TimeSpan.FromSeconds(20) && !(NIAuthHttpWebRequest.Pending == 0 && _dispatcher.IsIdleFor(Quiet)))
             {
                 Thread.Sleep(10);
             }
@@ -206,7 +243,8 @@ namespace Host
 
         private IEnumerable<UIElement> TopElements()
         {
-            return _root == null ? Enumerable.Empty<UIElement>() : new[] { _root };
+            IEnumerable<UIElement> windows = HostServices.OpenWindows;
+            return _root == null ? windows : new[] { _root }.Concat(windows);
         }
 
         private static void Describe(UIElement element, int depth, StringBuilder screen)
@@ -240,10 +278,18 @@ namespace Host
             {
                 screen.Append(" (error: ").Append(error.ErrorContent).Append(')');
             }
-            screen.Append('\n');
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
+            if (element is DataGridRow row && ((DataGrid)row.Parent).SelectedItems.Contains(row.Item))
             {
-                Describe((UIElement)VisualTreeHelper.GetChild(element, i), depth + 1, screen);
+                screen.Append(" [selected]");
+            }
+            if (element is TreeViewItem treeItem && treeItem.IsSelected)
+            {
+                screen.Append(" [selected]");
+            }
+            screen.Append('\n');
+            foreach (UIElement child in Shown(element))
+            {
+                Describe(child, depth + 1, screen);
             }
         }
 
@@ -259,8 +305,21 @@ namespace Host
                     return content.Content.ToString();
                 case Page page when page.Title != null:
                     return page.Title;
+                case ChildWindow window:
+                    return window.Title;
+                case TreeViewItem item:
+                    return item.Header as string ?? (item.Header is UIElement header ? FirstText(header) : null);
+                case DataGridRow row:
+                    return string.Join(" | ", row.Cells.Select(FirstText));
             }
             return null;
+        }
+
+        /// <summary>The first text shown in an element or below it.</summary>
+        private static string FirstText(UIElement element)
+        {
+            return TextOf(element) ?? Enumerable.Range(0, VisualTreeHelper.GetChildrenCount(element))
+                .Select(i => FirstText((UIElement)VisualTreeHelper.GetChild(element, i))).FirstOrDefault(text => text != null);
         }
 
         private static bool IsEnabled(FrameworkElement element)
@@ -275,30 +334,67 @@ namespace Host
             return true;
         }
 
+        /// <summary>The named element that is shown, in the top window first.</summary>
         private FrameworkElement Find(string name)
         {
-            return TopElements().Select(top => Find(top, name)).FirstOrDefault(found => found != null);
+            return TopElements().Reverse().Select(top => Find(top, e => e.Name == name)).FirstOrDefault(found => found != null);
         }
 
-        private static FrameworkElement Find(UIElement element, string name)
+        private static FrameworkElement Find(UIElement element, Func<FrameworkElement, bool> match)
         {
             if (element.Visibility == Visibility.Collapsed)
             {
                 return null;
             }
-            if (element is FrameworkElement framework && framework.Name == name)
+            if (element is FrameworkElement framework && match(framework))
             {
                 return framework;
             }
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
+            return Shown(element).Select(child => Find(child, match)).FirstOrDefault(found => found != null);
+        }
+
+        /// <summary>The elements below one that the screen shows: a tree item's items while it is expanded, a grid row's editor.</summary>
+        private static IEnumerable<UIElement> Shown(UIElement element)
+        {
+            IEnumerable<UIElement> children = Enumerable.Range(0, VisualTreeHelper.GetChildrenCount(element)).Select(i => (UIElement)VisualTreeHelper.GetChild(element, i));
+            switch (element)
             {
-                FrameworkElement found = Find((UIElement)VisualTreeHelper.GetChild(element, i), name);
-                if (found != null)
-                {
-                    return found;
-                }
+                case TreeViewItem item:
+                    return item.IsExpanded ? item.Items.OfType<UIElement>() : Enumerable.Empty<UIElement>();
+                case DataGridRow row:
+                    return row.IsEditing ? children : Enumerable.Empty<UIElement>();
             }
-            return null;
+            return children;
+        }
+
+        /// <summary>Selects the rows of a grid, or the item of a tree, that show the given texts (or have those names).</summary>
+        private void Select(FrameworkElement element, string[] rows)
+        {
+            if (element is DataGrid grid)
+            {
+                List<object> items = new List<object>();
+                foreach (string wanted in rows)
+                {
+                    DataGridRow row = Find(grid, e => e is DataGridRow r && (TextOf(r).Split(" | ").Contains(wanted))) as DataGridRow;
+                    if (row == null)
+                    {
+                        Print("no row " + wanted + " in " + grid.Name);
+                        return;
+                    }
+                    items.Add(row.Item);
+                }
+                grid.Select(items);
+            }
+            else
+            {
+                TreeViewItem item = (TreeViewItem)Find(element, e => e is TreeViewItem i && (i.Name == rows[0] || TextOf(i) == rows[0]));
+                if (item == null)
+                {
+                    Print("no item " + rows[0] + " in " + element.Name);
+                    return;
+                }
+                item.IsSelected = true;
+            }
         }
     }
 }

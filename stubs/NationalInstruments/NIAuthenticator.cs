@@ -59,6 +59,12 @@ namespace NationalInstruments.Security.Authentication.Client
         private static NIAuthenticator _instance;
         private string _session;
 
+        public enum BackendSecurityStatus
+        {
+            Enabled,
+            Disabled
+        }
+
         public delegate void LoginCompletedEventHandler(object sender, LoginCompletedEventArgs e);
         public delegate void LogoutCompletedEventHandler(object sender, LogoutCompletedEventArgs e);
         public delegate void PermissionsChangedEventHandler(object sender, PermissionsChangedEventArgs e);
@@ -96,6 +102,12 @@ namespace NationalInstruments.Security.Authentication.Client
         public bool LoggedIn { get; private set; }
         public Permission[] Permissions { get; private set; }
 
+        /// <summary>The target stand-in always checks who signs in.</summary>
+        public BackendSecurityStatus SecurityStatus
+        {
+            get { return BackendSecurityStatus.Enabled; }
+        }
+
         public event LoginCompletedEventHandler LoginCompleted;
         public event LogoutCompletedEventHandler LogoutCompleted;
         public event PermissionsChangedEventHandler PermissionsChanged;
@@ -103,19 +115,14 @@ namespace NationalInstruments.Security.Authentication.Client
         /// <summary>A request to the target that carries this client's session.</summary>
         public WebRequest CreateWebRequest(Uri requestUri)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(requestUri);
-            if (_session != null)
-            {
-                request.Headers[HttpRequestHeader.Cookie] = SessionCookie + "=" + _session;
-            }
-            return request;
+            return new NIAuthHttpWebRequest(requestUri, _session);
         }
 
         /// <summary>Signs in with Username and Password; LoginCompleted tells how it went.</summary>
         public void LoginAsync(object userState)
         {
             string body = "username=" + Uri.EscapeDataString(Username ?? "") + "&password=" + Uri.EscapeDataString(Password ?? "");
-            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            NIAuthHttpWebRequest.Run(() =>
             {
                 HttpStatusCode code = HttpStatusCode.OK;
                 try
@@ -142,7 +149,7 @@ namespace NationalInstruments.Security.Authentication.Client
         /// <summary>Ends the session; the permissions fall back to those of someone not signed in.</summary>
         public void LogoutAsync(object userState)
         {
-            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            NIAuthHttpWebRequest.Run(() =>
             {
                 try
                 {

@@ -89,13 +89,13 @@ namespace System.Windows
             }
             if (!args.Handled)
             {
-                HostServices.Report("unhandled exception: " + e.GetType().Name + ": " + e.Message);
+                HostServices.Report("unhandled exception: " + e);
             }
         }
     }
 
     /// <summary>What the browser around the plug-in answers; the host runner sets it.</summary>
-    internal static class HostServices
+    internal static partial class HostServices
     {
         /// <summary>The address the plug-in was served from.</summary>
         internal static Uri Source;

@@ -114,6 +114,7 @@ namespace System.Windows.Controls
         }
     }
 
+    [ContentProperty("Content")]
     public class UserControl : Control
     {
         public static readonly DependencyProperty ContentProperty =
@@ -135,7 +136,6 @@ namespace System.Windows.Controls
         }
     }
 
-    [ContentProperty("Content")]
     public class Page : UserControl
     {
         public string Title { get; set; }

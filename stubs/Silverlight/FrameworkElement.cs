@@ -171,6 +171,20 @@ namespace System.Windows
                     return found;
                 }
             }
+            // Elements added by code are found by their Name below this one.
+            return FindDescendant(this, name);
+        }
+
+        private static FrameworkElement FindDescendant(UIElement element, string name)
+        {
+            foreach (FrameworkElement child in element.ElementChildren.OfType<FrameworkElement>())
+            {
+                FrameworkElement found = child.Name == name ? child : FindDescendant(child, name);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
             return null;
         }
 

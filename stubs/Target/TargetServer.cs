@@ -63,7 +63,7 @@ namespace Target
                 bool handled;
                 lock (_lock)
                 {
-                    handled = ServeSignIn(context, path) || ServeConsole(context, path);
+                    handled = ServeSignIn(context, path) || ServeConsole(context, path) || ServeFiles(context, path);
                 }
                 if (!handled)
                 {
