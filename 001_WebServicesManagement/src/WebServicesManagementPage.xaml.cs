@@ -4,7 +4,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
 
-using DynamicNavigation;
+using NationalInstruments.DynamicNavigation;
 using System.Windows.Navigation;
 using WebServicesManagement.ViewModels;
 using WebServicesManagement.Views;

@@ -25,7 +25,8 @@ namespace Host
         private readonly Dispatcher _dispatcher = Deployment.Current.Dispatcher;
         private UIElement _root;
 
-        public Runner(Uri server, string assemblyName, string start)
+        /// <param name="login">User name and password of the shell's user, signed in before the module starts; or null</param>
+        public Runner(Uri server, string assemblyName, string start, string[] login = null)
         {
             HostServices.Source = new Uri(server, "ClientBin/" + assemblyName + ".xap");
             HostServices.Output = Print;
@@ -34,6 +35,15 @@ namespace Host
                 Assembly assembly = Assembly.Load(new AssemblyName(assemblyName));
                 Type appType = assembly.GetTypes().FirstOrDefault(t => typeof(Application).IsAssignableFrom(t));
                 Application app = appType != null ? (Application)Activator.CreateInstance(appType) : new Application();
+                if (login != null)
+                {
+                    SignIn(auth =>
+                    {
+                        auth.Username = login[0];
+                        auth.Password = login[1];
+                        auth.LoginAsync(null);
+                    });
+                }
                 if (start == null)
                 {
                     app.RaiseStartup();
@@ -96,7 +106,7 @@ namespace Host
                     });
                     break;
                 case "logout":
-                    SignIn(auth => auth.LogoutAsync(null));
+                    SignIn(auth => auth.LogoutAsync());
                     break;
                 case "file":
                     HostServices.FileAnswer = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray();
@@ -178,6 +188,12 @@ namespace Host
         {
             NIAuthenticator auth = null;
             _dispatcher.Invoke(() => auth = NIAuthenticator.Instance);
+            if (_dispatcher.CheckAccess())
+            {
+                action(auth);
+                SpinWait.SpinUntil(() => NIAuthHttpWebRequest.Pending == 0, TimeSpan.FromSeconds(10));
+                return;
+            }
             using (ManualResetEventSlim done = new ManualResetEventSlim())
             {
                 NIAuthenticator.PermissionsChangedEventHandler handler = (s, e) => done.Set();
@@ -306,7 +322,7 @@ namespace Host
                 case Page page when page.Title != null:
                     return page.Title;
                 case ChildWindow window:
-                    return window.Title;
+                    return window.Title?.ToString();
                 case TreeViewItem item:
                     return item.Header as string ?? (item.Header is UIElement header ? FirstText(header) : null);
                 case DataGridRow row:

@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace NationalInstruments.Security.Authentication.Client
@@ -43,12 +44,6 @@ namespace NationalInstruments.Security.Authentication.Client
 
     public class LogoutCompletedEventArgs : EventArgs
     {
-        public LogoutCompletedEventArgs(object userState)
-        {
-            UserState = userState;
-        }
-
-        public object UserState { get; private set; }
     }
 
     public class NIAuthenticator
@@ -100,6 +95,9 @@ namespace NationalInstruments.Security.Authentication.Client
         public string Username { get; set; }
         public string Password { get; set; }
         public bool LoggedIn { get; private set; }
+
+        /// <summary>The signed-in session's encryption key.</summary>
+        public byte[] Key { get; private set; }
         public Permission[] Permissions { get; private set; }
 
         /// <summary>The target stand-in always checks who signs in.</summary>
@@ -129,8 +127,9 @@ namespace NationalInstruments.Security.Authentication.Client
                 {
                     string[] lines = Send("POST", "login", body);
                     _session = lines[0];
+                    Key = Convert.FromBase64String(lines[1]);
                     LoggedIn = true;
-                    Permissions = ReadPermissions(lines.Skip(1).ToArray());
+                    Permissions = ReadPermissions(lines.Skip(2).ToArray());
                 }
                 catch (WebException e)
                 {
@@ -147,7 +146,7 @@ namespace NationalInstruments.Security.Authentication.Client
         }
 
         /// <summary>Ends the session; the permissions fall back to those of someone not signed in.</summary>
-        public void LogoutAsync(object userState)
+        public void LogoutAsync()
         {
             NIAuthHttpWebRequest.Run(() =>
             {
@@ -159,6 +158,7 @@ namespace NationalInstruments.Security.Authentication.Client
                 {
                 }
                 _session = null;
+                Key = null;
                 LoggedIn = false;
                 Username = null;
                 Password = null;
@@ -170,9 +170,59 @@ namespace NationalInstruments.Security.Authentication.Client
                 {
                     Permissions = new Permission[0];
                 }
-                LogoutCompleted?.Invoke(this, new LogoutCompletedEventArgs(userState));
+                LogoutCompleted?.Invoke(this, new LogoutCompletedEventArgs());
                 PermissionsChanged?.Invoke(this, new PermissionsChangedEventArgs(Permissions));
             });
+        }
+
+        /// <summary>Opens a session of nobody's whose encryption key the target encrypts its answers with.</summary>
+        public IAsyncResult BeginOpenEncryptKey(AsyncCallback callback, object state)
+        {
+            return Begin(() =>
+            {
+                string[] lines = Send("POST", "login/encryptkey", "");
+                _session = lines[0];
+                return Convert.FromBase64String(lines[1]);
+            }, callback, state);
+        }
+
+        public byte[] EndOpenEncryptKey(IAsyncResult asyncResult)
+        {
+            return ((Task<byte[]>)asyncResult).GetAwaiter().GetResult();
+        }
+
+        /// <summary>Ends the session that BeginOpenEncryptKey opened.</summary>
+        public IAsyncResult BeginCloseEncryptKey(AsyncCallback callback, object state)
+        {
+            return Begin(() =>
+            {
+                Send("POST", "logout", "");
+                _session = null;
+                return new byte[0];
+            }, callback, state);
+        }
+
+        public void EndCloseEncryptKey(IAsyncResult asyncResult)
+        {
+            ((Task<byte[]>)asyncResult).GetAwaiter().GetResult();
+        }
+
+        private static IAsyncResult Begin(Func<byte[]> work, AsyncCallback callback, object state)
+        {
+            TaskCompletionSource<byte[]> source = new TaskCompletionSource<byte[]>(state);
+            NIAuthHttpWebRequest.Run(() =>
+            {
+                try
+                {
+                    source.SetResult(work());
+                }
+                catch (Exception e)
+                {
+                    source.SetException(e);
+                }
+                callback?.Invoke(source.Task);
+            });
+            return source.Task;
         }
 
         /// <summary>Forgets the client of the last module the host ran.</summary>

@@ -135,3 +135,14 @@ namespace System.Windows.Browser
         }
     }
 }
+
+namespace System.Windows.Browser
+{
+    public static class HttpUtility
+    {
+        public static string UrlEncode(string s)
+        {
+            return Net.WebUtility.UrlEncode(s);
+        }
+    }
+}

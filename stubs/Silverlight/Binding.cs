@@ -138,20 +138,31 @@ namespace System.Windows.Data
             _leafProperty = null;
             string[] steps = ParentBinding.Path == null || string.IsNullOrEmpty(ParentBinding.Path.Path) || ParentBinding.Path.Path == "."
                 ? new string[0] : ParentBinding.Path.Path.Split('.');
-            for (int i = 0; i < steps.Length && item != null; i++)
+            bool resolved = item != null || ParentBinding.Source != null;
+            for (int i = 0; i < steps.Length && resolved; i++)
             {
-                Listen(item);
-                PropertyInfo property = TypeConversion.FindProperty(item.GetType(), steps[i]);
+                PropertyInfo property = item == null ? null : TypeConversion.FindProperty(item.GetType(), steps[i]);
                 if (property == null)
                 {
-                    item = null;
+                    resolved = false;
                     break;
                 }
+                Listen(item);
                 _leafOwner = item;
                 _leafProperty = property;
                 item = property.GetValue(property.GetMethod.IsStatic ? null : item);
             }
-            UpdateTarget(item);
+            if (resolved)
+            {
+                UpdateTarget(item);
+            }
+            else
+            {
+                // A path that leads nowhere (no DataContext yet) gives the property its default, without the converter.
+                _updatingTarget = true;
+                _target.SetValue(_property, _property.DefaultValue);
+                _updatingTarget = false;
+            }
         }
 
         private void UpdateTarget(object value)

@@ -113,7 +113,14 @@ namespace System.Windows.Controls
 
     public abstract class DataGridColumn : DependencyObject
     {
-        public object Header { get; set; }
+        public static readonly DependencyProperty HeaderProperty =
+            DependencyProperty.Register("Header", typeof(object), typeof(DataGridColumn), null);
+
+        public object Header
+        {
+            get { return GetValue(HeaderProperty); }
+            set { SetValue(HeaderProperty, value); }
+        }
         public bool IsReadOnly { get; set; }
         public DataGridLength Width { get; set; }
         public double ActualWidth

@@ -57,9 +57,16 @@ namespace System.Windows.Controls
 {
     public class ChildWindow : ContentControl
     {
+        public static readonly DependencyProperty TitleProperty =
+            DependencyProperty.Register("Title", typeof(object), typeof(ChildWindow), null);
+
         private bool? _dialogResult;
 
-        public string Title { get; set; }
+        public object Title
+        {
+            get { return GetValue(TitleProperty); }
+            set { SetValue(TitleProperty, value); }
+        }
 
         public bool HasCloseButton { get; set; } = true;
 

@@ -119,7 +119,11 @@ namespace System.Windows.Threading
             }
             catch (Exception e)
             {
-                Application.ReportUnhandled(e is System.Reflection.TargetInvocationException && e.InnerException != null ? e.InnerException : e);
+                while (e is System.Reflection.TargetInvocationException && e.InnerException != null)
+                {
+                    e = e.InnerException;
+                }
+                Application.ReportUnhandled(e);
             }
         }
     }

@@ -1,6 +1,8 @@
 // Stand-in for the target's sign-in service: users with passwords and permissions, and the
 // permissions of someone not signed in, from users.xml in the data folder.
-//   POST /login (username, password)  200: the session id, then a permission a line; 403: refused
+//   POST /login (username, password)  200: the session id, the session's encryption key (base64),
+//                                      then a permission a line; 403: refused
+//   POST /login/encryptkey             a session of nobody's with an encryption key: its id, its key
 //   GET /login/permissions             the permissions of the request's session (or of nobody)
 //   POST /logout                       ends the request's session
 using System;
@@ -8,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Xml.Linq;
 
 namespace Target
@@ -16,7 +19,14 @@ namespace Target
     {
         internal const string SessionCookie = "_appwebSessionId_";
 
-        private readonly Dictionary<string, string> _sessions = new Dictionary<string, string>();
+        private readonly Dictionary<string, Session> _sessions = new Dictionary<string, Session>();
+
+        /// <summary>Who signed in (null for nobody) and the key their answers are encrypted with.</summary>
+        internal class Session
+        {
+            public string User;
+            public byte[] Key;
+        }
 
         private XElement Users()
         {
@@ -26,9 +36,22 @@ namespace Target
         /// <summary>The user of the request's session, or null for someone not signed in.</summary>
         internal string SessionUser(HttpListenerRequest request)
         {
+            Session session = SessionOf(request);
+            return session == null ? null : session.User;
+        }
+
+        internal Session SessionOf(HttpListenerRequest request)
+        {
             Cookie cookie = request.Cookies[SessionCookie];
-            string user;
-            return cookie != null && _sessions.TryGetValue(cookie.Value, out user) ? user : null;
+            Session session;
+            return cookie != null && _sessions.TryGetValue(cookie.Value, out session) ? session : null;
+        }
+
+        private string NewSession(string user)
+        {
+            string id = Guid.NewGuid().ToString("N");
+            _sessions[id] = new Session { User = user, Key = RandomNumberGenerator.GetBytes(32) };
+            return id + "\n" + Convert.ToBase64String(_sessions[id].Key);
         }
 
         internal IEnumerable<string> PermissionsOf(string user)
@@ -52,9 +75,12 @@ namespace Target
                     Answer(context, 403, "Forbidden");
                     return true;
                 }
-                string session = Guid.NewGuid().ToString("N");
-                _sessions[session] = name;
-                Answer(context, 200, string.Join("\n", new[] { session }.Concat(PermissionsOf(name))));
+                Answer(context, 200, string.Join("\n", new[] { NewSession(name) }.Concat(PermissionsOf(name))));
+                return true;
+            }
+            if (path == "/login/encryptkey" && request.HttpMethod == "POST")
+            {
+                Answer(context, 200, NewSession(null));
                 return true;
             }
             if (path == "/login/permissions")

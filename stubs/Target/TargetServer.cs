@@ -28,6 +28,10 @@ namespace Target
         {
             TargetServer server = new TargetServer(port, dataFolder);
             server._listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            foreach (int applicationPort in server.ApplicationPorts().Keys)
+            {
+                server._listener.Prefixes.Add("http://127.0.0.1:" + applicationPort + "/");
+            }
             server._listener.Start();
             new Thread(server.Listen) { IsBackground = true, Name = "target" }.Start();
             return server;
@@ -63,7 +67,15 @@ namespace Target
                 bool handled;
                 lock (_lock)
                 {
-                    handled = ServeSignIn(context, path) || ServeConsole(context, path) || ServeFiles(context, path);
+                    string application;
+                    if (context.Request.Url.Port != Port && ApplicationPorts().TryGetValue(context.Request.Url.Port, out application))
+                    {
+                        handled = ServeSignIn(context, path) || ServeApplication(context, path, application);
+                    }
+                    else
+                    {
+                        handled = ServeSignIn(context, path) || ServeConsole(context, path) || ServeFiles(context, path) || ServeWebServers(context, path);
+                    }
                 }
                 if (!handled)
                 {

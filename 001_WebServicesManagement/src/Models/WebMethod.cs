@@ -1,10 +1,11 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Text;
-using Resources = WebServicesManagement.Localization.StringLibrary;
 
 namespace WebServicesManagement.Models
 {
+    using Resources = WebServicesManagement.Localization.StringLibrary;
+
     public class WebMethod
     {
         private string _PermissionsString = "";

@@ -267,7 +267,7 @@ namespace WebServicesManagement.Models
             {
                 // If either request failed, the error is reported without touching Status or
                 // WebMethods, so a failed refresh leaves the old values in place.
-                if (ar.State != AsyncResultState.PENDING)
+                if (ar.State != AsyncResultState.UNSET)
                 {
                     callback(ar);
                     return;

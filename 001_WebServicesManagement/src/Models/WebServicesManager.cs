@@ -333,7 +333,7 @@ namespace WebServicesManagement.Models
                     // waiting for the connections to end before returning services
                     connectServiceTc.BusyStatusChanged += delegate(IPublicTaskCounter sender, int diff, int total, bool isBusy)
                                                               {
-                                                                  if (ar.State == AsyncResultState.Pending)
+                                                                  if (ar.State == AsyncResultState.UNSET)
                                                                   {
                                                                       ar.SetSuccess(services);
                                                                   }
@@ -481,7 +481,7 @@ namespace WebServicesManagement.Models
                                                            {
                                                                // If either request has failed, the error is passed
                                                                // on and no server is queried.
-                                                               if (ar.State != AsyncResultState.Pending)
+                                                               if (ar.State != AsyncResultState.UNSET)
                                                                {
                                                                    callback(ar);
                                                                    return;
@@ -566,7 +566,7 @@ namespace WebServicesManagement.Models
                                                                                                                {
                                                                                                                    // An error from either server skips the list update
                                                                                                                    // and reports the failure.
-                                                                                                                   if (ar.State != AsyncResultState.Pending)
+                                                                                                                   if (ar.State != AsyncResultState.UNSET)
                                                                                                                    {
                                                                                                                        callback(ar);
                                                                                                                        return;

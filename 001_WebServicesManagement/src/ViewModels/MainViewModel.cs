@@ -554,7 +554,7 @@ namespace WebServicesManagement.ViewModels
                                                 });
                                             }
                                         }
-                                    );
+                                    , null);
                                 }
                                 catch (Exception)
                                 {
@@ -569,7 +569,7 @@ namespace WebServicesManagement.ViewModels
                                     });
                                 }
                             }
-                        );
+                        , null);
                     }
                     catch (Exception gste)
                     {

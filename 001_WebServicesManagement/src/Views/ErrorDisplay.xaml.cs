@@ -5,8 +5,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using WebServicesManagement.Localization;
-using WebServicesManagement.Models.WSAPIKey;
-using WebServicesManagement.Models.WSHTTP;
+using static WebServicesManagement.Models.WSAPIKey;
+using static WebServicesManagement.Models.WSHTTP;
 using WebServicesManagement.ViewModels;
 
 namespace WebServicesManagement.Views
