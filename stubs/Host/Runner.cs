@@ -140,6 +140,9 @@ namespace Host
                 case "click":
                     ((ButtonBase)element).PerformClick();
                     break;
+                case "type" when element is PasswordBox password:
+                    password.Password = text;
+                    break;
                 case "type":
                     ((TextBox)element).Text = text.Replace("\\n", "\n");
                     break;
@@ -298,6 +301,10 @@ namespace Host
             {
                 screen.Append(" [selected]");
             }
+            if (element is TabItem tabItem && ((TabControl)tabItem.Parent).SelectedItem == tabItem)
+            {
+                screen.Append(" [selected]");
+            }
             if (element is TreeViewItem treeItem && treeItem.IsSelected)
             {
                 screen.Append(" [selected]");
@@ -321,6 +328,10 @@ namespace Host
                     return content.Content.ToString();
                 case Page page when page.Title != null:
                     return page.Title;
+                case TabItem tab:
+                    return tab.Header?.ToString();
+                case Selector selector when !(selector is TabControl):
+                    return ItemText(selector.SelectedItem);
                 case ChildWindow window:
                     return window.Title?.ToString();
                 case TreeViewItem item:
@@ -329,6 +340,12 @@ namespace Host
                     return string.Join(" | ", row.Cells.Select(FirstText));
             }
             return null;
+        }
+
+        /// <summary>The text an item of a list shows.</summary>
+        private static string ItemText(object item)
+        {
+            return item is UIElement element ? FirstText(element) : item?.ToString();
         }
 
         /// <summary>The first text shown in an element or below it.</summary>
@@ -400,6 +417,16 @@ namespace Host
                     items.Add(row.Item);
                 }
                 grid.Select(items);
+            }
+            else if (element is Selector selector && !(element is TabControl))
+            {
+                object choice = selector.Choices.FirstOrDefault(c => ItemText(c) == rows[0]);
+                if (choice == null)
+                {
+                    Print("no item " + rows[0] + " in " + element.Name);
+                    return;
+                }
+                selector.SelectedItem = choice;
             }
             else
             {

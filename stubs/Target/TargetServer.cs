@@ -70,7 +70,7 @@ namespace Target
                     string application;
                     if (context.Request.Url.Port != Port && ApplicationPorts().TryGetValue(context.Request.Url.Port, out application))
                     {
-                        handled = ServeSignIn(context, path) || ServeApplication(context, path, application);
+                        handled = ServeSignIn(context, path) || ServeApplication(context, path, application) || ServeDeployedService(context, path, application);
                     }
                     else
                     {

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Host;
@@ -13,16 +15,36 @@ namespace FrontEnd.Tests
     /// <summary>A module started as the host runner starts it, against stubs/Target on a copy of its sample data.</summary>
     public sealed class Session : IDisposable
     {
-        public Session(string assembly, string start)
+        /// <param name="login">"USER PASSWORD" of the shell's user, signed in before the module starts</param>
+        /// <param name="prepare">Changes to the data before the target starts</param>
+        public Session(string assembly, string start, string login = null, Action<string> prepare = null)
         {
             Data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "frontend-" + Guid.NewGuid().ToString("N"));
             Copy(System.IO.Path.Combine(RepositoryRoot(), "stubs", "Target", "data"), Data);
+            // The Application web servers listen on free ports too.
+            foreach (string config in Directory.GetFiles(System.IO.Path.Combine(Data, "webservers"), "*.xml"))
+            {
+                XDocument document = XDocument.Load(config);
+                XElement listen = document.Descendants("Listen").FirstOrDefault();
+                if (listen != null && !config.EndsWith("System.xml"))
+                {
+                    listen.Value = FreePort().ToString();
+                    document.Save(config);
+                }
+            }
+            prepare?.Invoke(Data);
+            int port = FreePort();
+            Target = TargetServer.Start(port, Data);
+            Runner = new Runner(new Uri("http://127.0.0.1:" + port + "/"), assembly, start, login?.Split(' '));
+        }
+
+        public static int FreePort()
+        {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            Target = TargetServer.Start(port, Data);
-            Runner = new Runner(new Uri("http://127.0.0.1:" + port + "/"), assembly, start);
+            return port;
         }
 
         public string Data { get; private set; }
