@@ -7,7 +7,7 @@ using System.Windows.Data;
 using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using DynamicNavigation;
+using NationalInstruments.DynamicNavigation;
 using NationalInstruments.Config.Controls;
 using NationalInstruments.Config.MAX;
 using NationalInstruments.Config.Software.Models;
@@ -39,6 +39,7 @@ namespace NationalInstruments.Config.Software
             _softwareModel.HasPermissionFSRead = ExternalHostApp.Current.Authenticator.HasPermission(FSReadPermissionName);
             //set up the layoutroot with the datacontext
             LayoutRoot.DataContext = _softwareModel;
+            _softwareModel.StartImageServersQuery(ImageServersQuery_Callback);
             _pageHistory = new LinkedList<FrameworkElement>();
 			ResetPageHistory(true);
         }
@@ -106,10 +107,15 @@ namespace NationalInstruments.Config.Software
             if (_pageHistory.Last != null) { _pageHistory.Last.Value.Visibility = Visibility.Collapsed; }
             _pageHistory.Clear();
             _pageHistory.AddLast(InstalledSoftwarePage);
-            // With refresh, RefreshInstalledSoftware locks the page and starts the query. Without
-            // refresh, the first page is only made visible again.
+            // With refresh, RefreshInstalledSoftware locks the page and starts the query, and the
+            // first page shows again unless the progress page is over it. Without refresh, the
+            // first page is only made visible again.
             if (refresh)
             {
+                if (UpdateProgressPage.Visibility != Visibility.Visible)
+                {
+                    InstalledSoftwarePage.Visibility = Visibility.Visible;
+                }
                 RefreshInstalledSoftware();
             }
             else
@@ -177,7 +183,7 @@ namespace NationalInstruments.Config.Software
         {
             // NoneFound is the success code for every query in this page. Corrupt is not shown as
             // a warning.
-            if (args.ErrorCode == QueryErrorCode.NoneFound)
+            if (args.ErrorCode == QueryErrorCode.None)
             {
                 SelectFirstItemInTreeView(InstalledSoftwarePage_SoftwareTree);
             }
@@ -211,7 +217,7 @@ namespace NationalInstruments.Config.Software
             // A canceled query returns here, before the bindings, the option selection or the page
             // change below.
             if (args.ErrorCode == (QueryErrorCode.Canceled)) return;
-            if (args.ErrorCode != QueryErrorCode.NoneFound) { HandleError(args.ErrorCode, args.Message); }
+            if (args.ErrorCode != QueryErrorCode.None) { HandleError(args.ErrorCode, args.Message); }
 
             // The bindings are rebuilt on every available-software query and are null when nothing
             // of that kind is available. SetupCheckedInstallOption then collapses the details
@@ -320,7 +326,7 @@ namespace NationalInstruments.Config.Software
 
         private void SoftwareSetAddonsQuery_Callback(QueryCompletedArgs args)
         {
-            if (args.ErrorCode == QueryErrorCode.NoneFound)
+            if (args.ErrorCode == QueryErrorCode.None)
             {
                 SoftwareSetUpdateOperation operation = _softwareModel.AvailableSoftwareSets.SelectedOperation;
                 if (operation.HasAvailableAddons)
@@ -346,7 +352,7 @@ namespace NationalInstruments.Config.Software
             // The last page is captured before NextPage can move the history forward. This way the
             // page that started the query is the one unlocked.
             FrameworkElement lastPage = _pageHistory.Last.Value;
-            if (args.ErrorCode == QueryErrorCode.NoneFound)
+            if (args.ErrorCode == QueryErrorCode.None)
             {
                 NextPage(ConfirmationPage);
             }
@@ -377,7 +383,7 @@ namespace NationalInstruments.Config.Software
 
         private void UpdateSoftwareRequest_Callback(QueryCompletedArgs args)
         {
-            if (args.ErrorCode == QueryErrorCode.NoneFound)
+            if (args.ErrorCode == QueryErrorCode.None)
             {
                 // if we got here then we performed a successful format, install, or uninstall;
                 // refreshing the page will confirm that this is the case
@@ -411,7 +417,7 @@ namespace NationalInstruments.Config.Software
             // This must run before ResetPageHistory. SetLastPageLocked picks the page from the end
             // of the history, and the reset replaces it with the installed software page.
             SetLastPageLocked(false);
-            if (args.ErrorCode == QueryErrorCode.NoneFound)
+            if (args.ErrorCode == QueryErrorCode.None)
             {
                 // if we got here then we performed a successful format;
                 // refreshing the page will confirm that this is the case
@@ -483,6 +489,16 @@ namespace NationalInstruments.Config.Software
             // authenticator.
             _softwareModel.HasPermissionToOperate = true;
             _softwareModel.HasPermissionFSRead = ExternalHostApp.Current.Authenticator.HasPermission(FSReadPermissionName);
+        }
+
+        private void SoftwareModel_PermissionToOperateChanged(object sender, EventArgs e)
+        {
+            // Without permission to operate the pages cannot move, so the page goes back to the
+            // installed software.
+            if (!_softwareModel.HasPermissionToOperate)
+            {
+                ResetPageHistory(false);
+            }
         }
 
         private void ExternalHostAppAuthenticator_LoginLogoutCompleted(object sender, MaxLoginLogoutEventArgs e)

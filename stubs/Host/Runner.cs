@@ -114,6 +114,15 @@ namespace Host
                 case "answer":
                     HostServices.MessageBoxAnswers.Enqueue((MessageBoxResult)Enum.Parse(typeof(MessageBoxResult), argument, true));
                     break;
+                case "click":
+                case "check":
+                case "uncheck":
+                case "expand":
+                case "dblclick":
+                    // The name may be a text that the element shows, spaces and all.
+                    string whole = line.Trim().Substring(words[0].Length).Trim();
+                    _dispatcher.Invoke(() => Act(words[0], whole, ""));
+                    break;
                 default:
                     _dispatcher.Invoke(() => Act(words[0], argument, rest));
                     break;
@@ -124,11 +133,17 @@ namespace Host
 
         private void Act(string command, string name, string text)
         {
+            Arrange();
             FrameworkElement element = Find(name);
             if (element == null)
             {
                 Print("no element " + name + " on the screen");
                 return;
+            }
+            if (element is TreeViewItem treeItem && treeItem.Header is ButtonBase header && command != "expand" && command != "select")
+            {
+                // A tree item's check box is the item's header.
+                element = header;
             }
             if (!IsEnabled(element))
             {
@@ -238,6 +253,15 @@ namespace Host
             }
         }
 
+        /// <summary>Brings what layout does up to date, as the browser does before it draws.</summary>
+        private void Arrange()
+        {
+            foreach (UIElement top in TopElements().ToArray())
+            {
+                top.UpdateLayout();
+            }
+        }
+
         /// <summary>The text that the named element shows, as the screen prints it.</summary>
         public string Text(string name)
         {
@@ -252,6 +276,7 @@ namespace Host
             StringBuilder screen = new StringBuilder();
             _dispatcher.Invoke(() =>
             {
+                Arrange();
                 foreach (UIElement top in TopElements())
                 {
                     Describe(top, 0, screen);
@@ -305,7 +330,11 @@ namespace Host
             {
                 screen.Append(" [selected]");
             }
-            if (element is TreeViewItem treeItem && treeItem.IsSelected)
+            if (element is TreeViewItem treeItem && treeItem.Header is ToggleButton headerToggle)
+            {
+                screen.Append(headerToggle.IsChecked == true ? " [x]" : " [ ]");
+            }
+            if (element is TreeViewItem selectedTreeItem && selectedTreeItem.IsSelected)
             {
                 screen.Append(" [selected]");
             }
@@ -331,7 +360,9 @@ namespace Host
                 case TabItem tab:
                     return tab.Header?.ToString();
                 case Selector selector when !(selector is TabControl):
-                    return ItemText(selector.SelectedItem);
+                    return ItemText(selector, selector.SelectedItem);
+                case ItemsControl list when list.ItemsSource != null && !list.GeneratesContainers:
+                    return string.Join(" | ", list.ItemsSource.Cast<object>().Select(item => ItemText(list, item)));
                 case ChildWindow window:
                     return window.Title?.ToString();
                 case TreeViewItem item:
@@ -343,8 +374,15 @@ namespace Host
         }
 
         /// <summary>The text an item of a list shows.</summary>
-        private static string ItemText(object item)
+        private static string ItemText(ItemsControl list, object item)
         {
+            if (item != null && !string.IsNullOrEmpty(list.DisplayMemberPath))
+            {
+                foreach (string step in list.DisplayMemberPath.Split('.'))
+                {
+                    item = item?.GetType().GetProperty(step)?.GetValue(item);
+                }
+            }
             return item is UIElement element ? FirstText(element) : item?.ToString();
         }
 
@@ -370,7 +408,8 @@ namespace Host
         /// <summary>The named element that is shown, in the top window first.</summary>
         private FrameworkElement Find(string name)
         {
-            return TopElements().Reverse().Select(top => Find(top, e => e.Name == name)).FirstOrDefault(found => found != null);
+            return TopElements().Reverse().Select(top => Find(top, e => e.Name == name)).FirstOrDefault(found => found != null)
+                ?? TopElements().Reverse().Select(top => Find(top, e => (e is Control || e is TreeViewItem) && TextOf(e) == name)).FirstOrDefault(found => found != null);
         }
 
         private static FrameworkElement Find(UIElement element, Func<FrameworkElement, bool> match)
@@ -420,7 +459,7 @@ namespace Host
             }
             else if (element is Selector selector && !(element is TabControl))
             {
-                object choice = selector.Choices.FirstOrDefault(c => ItemText(c) == rows[0]);
+                object choice = selector.Choices.FirstOrDefault(c => ItemText(selector, c) == string.Join(" ", rows));
                 if (choice == null)
                 {
                     Print("no item " + rows[0] + " in " + element.Name);
@@ -430,7 +469,8 @@ namespace Host
             }
             else
             {
-                TreeViewItem item = (TreeViewItem)Find(element, e => e is TreeViewItem i && (i.Name == rows[0] || TextOf(i) == rows[0]));
+                string wanted = string.Join(" ", rows);
+                TreeViewItem item = (TreeViewItem)Find(element, e => e is TreeViewItem i && (i.Name == wanted || TextOf(i) == wanted));
                 if (item == null)
                 {
                     Print("no item " + rows[0] + " in " + element.Name);

@@ -391,6 +391,11 @@ namespace System.Windows.Controls.Primitives
 
         private void OnIsCheckedChanged(bool? value)
         {
+            OnCheckedChanged(value);
+        }
+
+        internal virtual void OnCheckedChanged(bool? value)
+        {
             RoutedEventHandler handler = value == true ? Checked : value == false ? Unchecked : Indeterminate;
             handler?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
         }

@@ -92,8 +92,18 @@ namespace System.Windows
             MouseMove?.Invoke(this, e);
         }
 
+        /// <summary>There is no layout here; what it does to elements is brought up to date: the containers of items controls.</summary>
         public void UpdateLayout()
         {
+            Arrange();
+        }
+
+        internal virtual void Arrange()
+        {
+            foreach (UIElement child in ElementChildren.ToArray())
+            {
+                child.Arrange();
+            }
         }
     }
 

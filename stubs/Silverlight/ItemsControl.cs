@@ -74,12 +74,78 @@ namespace System.Windows.Controls
     [ContentProperty("Items")]
     public class ItemsControl : Control
     {
+        public static readonly DependencyProperty ItemsSourceProperty =
+            DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(ItemsControl), new PropertyMetadata((d, e) => ((ItemsControl)d).OnItemsSourceChanged(e.OldValue, e.NewValue)));
+
         public ItemsControl()
         {
             Items = new ItemCollection(this);
         }
 
         public ItemCollection Items { get; private set; }
+
+        public IEnumerable ItemsSource
+        {
+            get { return (IEnumerable)GetValue(ItemsSourceProperty); }
+            set { SetValue(ItemsSourceProperty, value); }
+        }
+
+        public DataTemplate ItemTemplate { get; set; }
+
+        public string DisplayMemberPath { get; set; }
+
+        public ItemContainerGenerator ItemContainerGenerator { get; } = new ItemContainerGenerator();
+
+        /// <summary>Whether the items of ItemsSource are shown in containers of their own (tree items).</summary>
+        internal virtual bool GeneratesContainers
+        {
+            get { return false; }
+        }
+
+        internal virtual FrameworkElement CreateContainer(object item)
+        {
+            return null;
+        }
+
+        private void OnItemsSourceChanged(object oldSource, object newSource)
+        {
+            if (oldSource is INotifyCollectionChanged oldNotifying)
+            {
+                oldNotifying.CollectionChanged -= SourceCollectionChanged;
+            }
+            if (newSource is INotifyCollectionChanged newNotifying)
+            {
+                newNotifying.CollectionChanged += SourceCollectionChanged;
+            }
+            SourceCollectionChanged(this, null);
+        }
+
+        /// <summary>Items added to a source that does not tell of them get their containers at the next layout, as in Silverlight.</summary>
+        internal override void Arrange()
+        {
+            if (GeneratesContainers && ItemsSource != null && !ItemsSource.Cast<object>().SequenceEqual(Items.OfType<TreeViewItem>().Select(container => container.Item)))
+            {
+                SourceCollectionChanged(this, null);
+            }
+            base.Arrange();
+        }
+
+        /// <summary>The containers are made anew for the items of the source.</summary>
+        protected virtual void SourceCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (!GeneratesContainers)
+            {
+                return;
+            }
+            Items.Clear();
+            ItemContainerGenerator.Containers.Clear();
+            foreach (object item in ItemsSource ?? new object[0])
+            {
+                FrameworkElement container = CreateContainer(item);
+                ItemContainerGenerator.Containers[item] = container;
+                Items.Add(container);
+            }
+        }
 
         internal override IEnumerable<UIElement> ElementChildren
         {
@@ -108,8 +174,51 @@ namespace System.Windows.Controls
         }
     }
 
+    public class ItemContainerGenerator
+    {
+        internal readonly Dictionary<object, DependencyObject> Containers = new Dictionary<object, DependencyObject>();
+
+        public DependencyObject ContainerFromItem(object item)
+        {
+            DependencyObject container;
+            return item != null && Containers.TryGetValue(item, out container) ? container : item as DependencyObject;
+        }
+    }
+
+    /// <summary>A template whose items have items of their own.</summary>
+    public class HierarchicalDataTemplate : DataTemplate
+    {
+        public Data.Binding ItemsSource { get; set; }
+        public DataTemplate ItemTemplate { get; set; }
+    }
+
     public class TreeView : ItemsControl
     {
+        /// <summary>A tree item for an item of ItemsSource: its header built from the template, its items from the template's ItemsSource.</summary>
+        internal static TreeViewItem CreateTreeItem(object item, DataTemplate template)
+        {
+            TreeViewItem container = new TreeViewItem { Item = item, ItemTemplate = (template as HierarchicalDataTemplate)?.ItemTemplate ?? template };
+            container.DataContext = item;
+            container.Header = template == null ? item : template.LoadContent();
+            if (template is HierarchicalDataTemplate hierarchical && hierarchical.ItemsSource != null)
+            {
+                container.SetBinding(ItemsSourceProperty, hierarchical.ItemsSource);
+            }
+            return container;
+        }
+
+        internal override bool GeneratesContainers
+        {
+            get { return true; }
+        }
+
+        internal override FrameworkElement CreateContainer(object item)
+        {
+            return CreateTreeItem(item, ItemTemplate);
+        }
+
+        private TreeViewItem _selectedContainer;
+
         public object SelectedItem { get; private set; }
 
         public event RoutedPropertyChangedEventHandler<object> SelectedItemChanged;
@@ -117,22 +226,27 @@ namespace System.Windows.Controls
         /// <summary>An item of this tree became selected: the one selected before is no longer.</summary>
         internal void Select(TreeViewItem item)
         {
-            object old = SelectedItem;
-            if (old == item)
+            TreeViewItem oldContainer = _selectedContainer;
+            if (oldContainer == item)
             {
                 return;
             }
-            SelectedItem = item;
-            if (old is TreeViewItem oldItem)
+            object old = SelectedItem;
+            _selectedContainer = item;
+            SelectedItem = item.Item ?? item;
+            if (oldContainer != null)
             {
-                oldItem.IsSelected = false;
+                oldContainer.IsSelected = false;
             }
-            SelectedItemChanged?.Invoke(this, new RoutedPropertyChangedEventArgs<object>(old, item) { OriginalSource = this });
+            SelectedItemChanged?.Invoke(this, new RoutedPropertyChangedEventArgs<object>(old, SelectedItem) { OriginalSource = this });
         }
     }
 
     public class TreeViewItem : HeaderedItemsControl
     {
+        /// <summary>The item of ItemsSource this item shows, if it was made for one.</summary>
+        internal object Item;
+
         private bool _isExpanded;
         private bool _isSelected;
 
@@ -168,6 +282,16 @@ namespace System.Windows.Controls
 
         public event RoutedEventHandler Expanded;
         public event RoutedEventHandler Collapsed;
+
+        internal override bool GeneratesContainers
+        {
+            get { return true; }
+        }
+
+        internal override FrameworkElement CreateContainer(object item)
+        {
+            return TreeView.CreateTreeItem(item, ItemTemplate);
+        }
 
         private TreeView Tree
         {

@@ -10,24 +10,6 @@ namespace System.Windows.Ink
     }
 }
 
-namespace System.Windows.Media.Animation
-{
-    /// <summary>An animation: nothing is drawn here, so it runs to its end at once.</summary>
-    public class Storyboard : DependencyObject
-    {
-        public event EventHandler Completed;
-
-        public void Begin()
-        {
-            Completed?.Invoke(this, EventArgs.Empty);
-        }
-
-        public void Stop()
-        {
-        }
-    }
-}
-
 namespace System.Windows.Shapes
 {
     public class Rectangle : FrameworkElement

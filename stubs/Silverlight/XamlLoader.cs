@@ -113,7 +113,11 @@ namespace System.Windows.Markup
             DataTemplate template = instance as DataTemplate;
             if (template != null)
             {
-                template.Content = element.Elements().FirstOrDefault();
+                foreach (XAttribute attribute in element.Attributes())
+                {
+                    SetAttribute(instance, type, attribute);
+                }
+                template.Content = element.Elements().FirstOrDefault(e => !e.Name.LocalName.Contains('.'));
                 template.Assembly = _assembly;
                 template.Outer = _stack.ToArray();
                 return instance;
@@ -122,6 +126,10 @@ namespace System.Windows.Markup
             if (frameworkElement != null && frameworkElement.NameScope == null)
             {
                 frameworkElement.NameScope = _scope;
+            }
+            if (instance is Media.Animation.Storyboard storyboard)
+            {
+                storyboard.NameScope = _scope;
             }
             _stack.Add(instance);
             foreach (XAttribute attribute in element.Attributes())
@@ -210,7 +218,7 @@ namespace System.Windows.Markup
         private void SetProperty(object instance, PropertyInfo property, object value)
         {
             DependencyProperty dp = DependencyProperty.Find(instance.GetType(), property.Name);
-            if (value is Binding binding && dp != null)
+            if (value is Binding binding && dp != null && property.PropertyType != typeof(Binding))
             {
                 _deferred.Add(() => ((DependencyObject)instance).SetBindingExpression(dp, binding));
                 return;

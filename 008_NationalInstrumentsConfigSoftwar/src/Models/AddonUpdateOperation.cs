@@ -23,6 +23,14 @@ namespace NationalInstruments.Config.Software.Models
             this.Dependents = new List<AddonUpdateOperation>();
         }
 
+        /// <summary>
+        /// An add-on with an error code and no broken dependencies yet.
+        /// </summary>
+        public AddonUpdateOperation(VersionedComponent version, InstallUninstallErrorCode errorCode, bool isUpdateable)
+            : this(version, errorCode, isUpdateable, new List<Dependency<UpdateOperation>>())
+        {
+        }
+
         public AddonUpdateOperation(VersionedComponent version, InstallUninstallErrorCode errorCode, bool isUpdateable,
             List<Dependency<UpdateOperation>> brokenDependencies)
             : base(version)

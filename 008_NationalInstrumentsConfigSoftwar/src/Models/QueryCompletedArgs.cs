@@ -1,7 +1,6 @@
 namespace NationalInstruments.Config.Software.Models
 {
     using System;
-    using StateObjects;
 
     /// <summary>
     /// EventArgs for a QueryCompletedCallback.

@@ -245,7 +245,7 @@ namespace NationalInstruments.Config.Software.Models
                             if (hidden)
                             {
                                 // Set as requested indirectly so that no one tries to unselect it
-                                availableOperation.RequestSelectIndirectly(true);
+                                availableOperation.RequestSelectIndirectly(true, false);
                             }
                             else
                             {

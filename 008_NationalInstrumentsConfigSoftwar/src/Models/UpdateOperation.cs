@@ -247,7 +247,7 @@ namespace NationalInstruments.Config.Software.Models
         {
             // Set before branching so ErrorMessage reflects this response in both outcomes.
             this.ErrorCode = errorCode;
-            if (errorCode == InstallUninstallErrorCode.NoError)
+            if (errorCode == InstallUninstallErrorCode.Success)
             {
                 XElement wsInstall = rtImagesResponse.Element("WSINSTALL");
                 XElement wsUninstall = rtImagesResponse.Element("WSUNINSTALL");

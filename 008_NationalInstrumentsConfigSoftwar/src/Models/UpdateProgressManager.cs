@@ -1,5 +1,4 @@
 using NationalInstruments.Config.MAX;
-using NationalInstruments.Config.Software.Models.StateObjects;
 using NationalInstruments.SystemApi;
 using System;
 using System.ComponentModel;
@@ -481,6 +480,39 @@ namespace NationalInstruments.Config.Software.Models
             try
             {
                 int? lastUpdateErrorCode = null;
+
+                // The progress document holds the update under way, if any, and the last one that
+                // ended, with the target's time offset.
+                XElement progressElement = XDocument.Parse(response).Root;
+                XElement currentElement = progressElement.Element("CurrentUpdate");
+                XElement lastElement = progressElement.Element("LastUpdate");
+                int timeOffset;
+                if (int.TryParse((string)progressElement.Attribute("TimeOffset"), out timeOffset))
+                {
+                    SetCurrentTimeOffset(timeOffset);
+                }
+
+                if (lastElement != null)
+                {
+                    LastUpdateFailed = CheckLastUpdateForFailure(lastElement, out lastUpdateErrorCode);
+                    _lastUpdateStopTime = (string)lastElement.Attribute("StopTime");
+                    LastUpdateStopTimeStatement = string.Format(LastUpdateFailed ? StringLibrary.LastUpdateFailedTimeStatement : StringLibrary.LastUpdateTimeStatement, ParseTimeStamp(_lastUpdateStopTime));
+                    HasLastUpdateInformation = true;
+                }
+
+                if (currentElement != null)
+                {
+                    UpdateInProgress = true;
+                    ParseCurrentUpdate(currentElement);
+                }
+                else if (lastElement != null && (UpdateInProgress || (ExpectingUpdate && (string)lastElement.Attribute("Id") == ExpectedUpdateId)))
+                {
+                    // The update that was followed has ended.
+                    UpdateInProgress = false;
+                    ExpectingUpdate = false;
+                    UpdateCompleted = true;
+                    ParseLastUpdate(lastElement, lastUpdateErrorCode);
+                }
 
                 // A readable answer on the first pass shows that the progress service can be
                 // reached.

@@ -11,6 +11,14 @@ namespace NationalInstruments.Config.Software.Models
         }
 
         /// <summary>
+        /// A component without features.
+        /// </summary>
+        public VersionedComponent(XElement softwareElement, NodeType nodeType)
+            : this(softwareElement, nodeType, null)
+        {
+        }
+
+        /// <summary>
         /// Throws if the VERSION attribute is missing or is not a parseable version string, because
         /// the Version constructor rejects both. TITLE is read from a child element first and falls
         /// back to the attribute.
