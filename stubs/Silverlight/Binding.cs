@@ -110,19 +110,32 @@ namespace System.Windows.Data
             _detach.Clear();
         }
 
-        private void Listen(object item)
+        /// <summary>Follows the property of an item that the path reads next.</summary>
+        private void Listen(object item, string propertyName)
         {
             INotifyPropertyChanged notifying = item as INotifyPropertyChanged;
             if (notifying != null)
             {
-                PropertyChangedEventHandler handler = (s, e) => _target.Dispatcher.BeginInvokeOrRun(Refresh);
+                PropertyChangedEventHandler handler = (s, e) =>
+                {
+                    if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == propertyName)
+                    {
+                        _target.Dispatcher.BeginInvokeOrRun(Refresh);
+                    }
+                };
                 notifying.PropertyChanged += handler;
                 _detach.Add(() => notifying.PropertyChanged -= handler);
             }
             DependencyObject dependency = item as DependencyObject;
             if (dependency != null && dependency != _target)
             {
-                Action<DependencyObject, DependencyProperty> handler = (s, p) => Refresh();
+                Action<DependencyObject, DependencyProperty> handler = (s, p) =>
+                {
+                    if (p.Name == propertyName)
+                    {
+                        Refresh();
+                    }
+                };
                 dependency.ValueChanged += handler;
                 _detach.Add(() => dependency.ValueChanged -= handler);
             }
@@ -147,7 +160,7 @@ namespace System.Windows.Data
                     resolved = false;
                     break;
                 }
-                Listen(item);
+                Listen(item, steps[i]);
                 _leafOwner = item;
                 _leafProperty = property;
                 item = property.GetValue(property.GetMethod.IsStatic ? null : item);

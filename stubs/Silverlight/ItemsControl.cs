@@ -96,15 +96,17 @@ namespace System.Windows.Controls
 
         public ItemContainerGenerator ItemContainerGenerator { get; } = new ItemContainerGenerator();
 
-        /// <summary>Whether the items of ItemsSource are shown in containers of their own (tree items).</summary>
+        /// <summary>Whether the items of ItemsSource are shown in containers of their own: the item template's content, or tree items.</summary>
         internal virtual bool GeneratesContainers
         {
-            get { return false; }
+            get { return ItemTemplate != null; }
         }
 
         internal virtual FrameworkElement CreateContainer(object item)
         {
-            return null;
+            FrameworkElement container = (FrameworkElement)ItemTemplate.LoadContent();
+            container.DataContext = item;
+            return container;
         }
 
         private void OnItemsSourceChanged(object oldSource, object newSource)
@@ -123,7 +125,7 @@ namespace System.Windows.Controls
         /// <summary>Items added to a source that does not tell of them get their containers at the next layout, as in Silverlight.</summary>
         internal override void Arrange()
         {
-            if (GeneratesContainers && ItemsSource != null && !ItemsSource.Cast<object>().SequenceEqual(Items.OfType<TreeViewItem>().Select(container => container.Item)))
+            if (GeneratesContainers && ItemsSource != null && !ItemsSource.Cast<object>().SequenceEqual(ItemContainerGenerator.Containers.Keys))
             {
                 SourceCollectionChanged(this, null);
             }

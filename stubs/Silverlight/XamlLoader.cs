@@ -55,9 +55,9 @@ namespace System.Windows.Markup
         }
 
         /// <summary>Builds a template's content with its own name scope.</summary>
-        internal static object LoadTemplate(XElement content, Assembly assembly, IEnumerable<object> outer)
+        internal static object LoadTemplate(XElement content, Assembly assembly, IEnumerable<object> outer, object root)
         {
-            XamlLoader loader = new XamlLoader(null, assembly, outer);
+            XamlLoader loader = new XamlLoader(root, assembly, outer);
             object result = loader.Build(content, null);
             FrameworkElement element = result as FrameworkElement;
             if (element != null && element.NameScope == null)
@@ -120,6 +120,7 @@ namespace System.Windows.Markup
                 template.Content = element.Elements().FirstOrDefault(e => !e.Name.LocalName.Contains('.'));
                 template.Assembly = _assembly;
                 template.Outer = _stack.ToArray();
+                template.Root = _root;
                 return instance;
             }
             FrameworkElement frameworkElement = instance as FrameworkElement;
@@ -412,10 +413,11 @@ namespace System.Windows
         internal XElement Content;
         internal Assembly Assembly;
         internal object[] Outer;
+        internal object Root;
 
         public DependencyObject LoadContent()
         {
-            return Content == null ? null : (DependencyObject)Markup.XamlLoader.LoadTemplate(Content, Assembly, Outer);
+            return Content == null ? null : (DependencyObject)Markup.XamlLoader.LoadTemplate(Content, Assembly, Outer, Root);
         }
     }
 }

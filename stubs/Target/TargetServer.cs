@@ -74,7 +74,7 @@ namespace Target
                     }
                     else
                     {
-                        handled = ServeSignIn(context, path) || ServeConsole(context, path) || ServeFiles(context, path) || ServeWebServers(context, path) || ServeSoftware(context, path);
+                        handled = ServeSignIn(context, path) || ServeConsole(context, path) || ServeFiles(context, path) || ServeSslAdmin(context, path) || ServeWebServers(context, path) || ServeSoftware(context, path);
                     }
                 }
                 if (!handled)

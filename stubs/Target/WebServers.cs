@@ -123,7 +123,9 @@ namespace Target
             switch (parts[2])
             {
                 case "Config" when request.HttpMethod == "POST":
+                    // A virtual host posted with Remove="true" is taken out of the config.
                     XDocument config = XDocument.Parse(ReadBody(request));
+                    config.Root.Elements("VirtualHost").Where(host => (bool?)host.Attribute("Remove") == true).Remove();
                     config.Save(ConfigFile(parts[1]));
                     Answer(context, 200, "");
                     return true;
