@@ -26,17 +26,17 @@ namespace System.Windows.Controls
 {
     public enum Orientation { Vertical, Horizontal }
 
-    /// <summary>Children of a panel: adding one makes the panel its parent.</summary>
-    public class UIElementCollection : Collection<UIElement>
+    /// <summary>Elements held by an element: adding one makes the owner its parent.</summary>
+    public class OwnedCollection<T> : ObservableCollection<T>
     {
         private readonly FrameworkElement _owner;
 
-        internal UIElementCollection(FrameworkElement owner)
+        internal OwnedCollection(FrameworkElement owner)
         {
             _owner = owner;
         }
 
-        protected override void InsertItem(int index, UIElement item)
+        protected override void InsertItem(int index, T item)
         {
             base.InsertItem(index, item);
             (item as FrameworkElement)?.SetParent(_owner);
@@ -57,10 +57,19 @@ namespace System.Windows.Controls
             base.ClearItems();
         }
 
-        protected override void SetItem(int index, UIElement item)
+        protected override void SetItem(int index, T item)
         {
             RemoveItem(index);
             InsertItem(index, item);
+        }
+    }
+
+    /// <summary>Children of a panel.</summary>
+    public class UIElementCollection : OwnedCollection<UIElement>
+    {
+        internal UIElementCollection(FrameworkElement owner)
+            : base(owner)
+        {
         }
     }
 

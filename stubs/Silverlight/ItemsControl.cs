@@ -39,35 +39,12 @@ namespace System.Windows.Controls
         public IList RemovedItems { get; private set; }
     }
 
-    /// <summary>The items of an items control: an element among them gets the control as its parent.</summary>
-    public class ItemCollection : ObservableCollection<object>
+    /// <summary>The items of an items control.</summary>
+    public class ItemCollection : OwnedCollection<object>
     {
-        private readonly FrameworkElement _owner;
-
         internal ItemCollection(FrameworkElement owner)
+            : base(owner)
         {
-            _owner = owner;
-        }
-
-        protected override void InsertItem(int index, object item)
-        {
-            base.InsertItem(index, item);
-            (item as FrameworkElement)?.SetParent(_owner);
-        }
-
-        protected override void RemoveItem(int index)
-        {
-            (this[index] as FrameworkElement)?.SetParent(null);
-            base.RemoveItem(index);
-        }
-
-        protected override void ClearItems()
-        {
-            foreach (FrameworkElement item in this.OfType<FrameworkElement>())
-            {
-                item.SetParent(null);
-            }
-            base.ClearItems();
         }
     }
 
