@@ -37,12 +37,7 @@ namespace Host
                 Application app = appType != null ? (Application)Activator.CreateInstance(appType) : new Application();
                 if (login != null)
                 {
-                    SignIn(auth =>
-                    {
-                        auth.Username = login[0];
-                        auth.Password = login[1];
-                        auth.LoginAsync(null);
-                    });
+                    Login(login[0], login[1]);
                 }
                 if (start == null)
                 {
@@ -98,12 +93,7 @@ namespace Host
                     Thread.Sleep(int.Parse(argument));
                     break;
                 case "login":
-                    SignIn(auth =>
-                    {
-                        auth.Username = argument;
-                        auth.Password = rest;
-                        auth.LoginAsync(null);
-                    });
+                    Login(argument, rest);
                     break;
                 case "logout":
                     SignIn(auth => auth.LogoutAsync());
@@ -199,6 +189,16 @@ namespace Host
                     Print("unknown command " + command);
                     break;
             }
+        }
+
+        private void Login(string user, string password)
+        {
+            SignIn(auth =>
+            {
+                auth.Username = user;
+                auth.Password = password;
+                auth.LoginAsync(null);
+            });
         }
 
         /// <summary>Signs in or out through the shell's sign-in client and waits for its answer.</summary>

@@ -21,8 +21,6 @@ namespace System.Windows.Media.Animation
 
         public Collection<ObjectAnimationUsingKeyFrames> Children { get; } = new Collection<ObjectAnimationUsingKeyFrames>();
 
-        public event EventHandler Completed;
-
         public void Begin()
         {
             foreach (ObjectAnimationUsingKeyFrames animation in Children)
@@ -35,11 +33,6 @@ namespace System.Windows.Media.Animation
                     ((DependencyObject)target).SetValue(property, Data.TypeConversion.ConvertTo(last.Value, property.PropertyType));
                 }
             }
-            Completed?.Invoke(this, EventArgs.Empty);
-        }
-
-        public void Stop()
-        {
         }
     }
 

@@ -109,8 +109,7 @@ namespace System.Windows.Controls
 
         protected virtual void OnContentChanged(object oldContent, object newContent)
         {
-            (oldContent as FrameworkElement)?.SetParent(null);
-            (newContent as FrameworkElement)?.SetParent(this);
+            ReplaceChild(oldContent, newContent);
         }
 
         internal override IEnumerable<UIElement> ElementChildren
@@ -127,11 +126,7 @@ namespace System.Windows.Controls
     public class UserControl : Control
     {
         public static readonly DependencyProperty ContentProperty =
-            DependencyProperty.Register("Content", typeof(UIElement), typeof(UserControl), new PropertyMetadata((d, e) =>
-            {
-                (e.OldValue as FrameworkElement)?.SetParent(null);
-                (e.NewValue as FrameworkElement)?.SetParent((FrameworkElement)d);
-            }));
+            DependencyProperty.Register("Content", typeof(UIElement), typeof(UserControl), new PropertyMetadata((d, e) => ((UserControl)d).ReplaceChild(e.OldValue, e.NewValue)));
 
         public UIElement Content
         {
@@ -225,9 +220,8 @@ namespace System.Windows.Controls
             get { return _child; }
             set
             {
-                (_child as FrameworkElement)?.SetParent(null);
+                ReplaceChild(_child, value);
                 _child = value;
-                (_child as FrameworkElement)?.SetParent(this);
             }
         }
 

@@ -198,9 +198,8 @@ namespace System.Windows.Controls
 
         internal void ReplaceCell(int index, FrameworkElement cell)
         {
-            Cells[index].SetParent(null);
+            ReplaceChild(Cells[index], cell);
             Cells[index] = cell;
-            cell.SetParent(this);
         }
     }
 

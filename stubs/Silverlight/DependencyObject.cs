@@ -151,17 +151,6 @@ namespace System.Windows
             }
         }
 
-        public void ClearValue(DependencyProperty dp)
-        {
-            object oldValue = GetValue(dp);
-            _values.Remove(dp);
-            object newValue = GetValue(dp);
-            if (!Equals(oldValue, newValue))
-            {
-                OnValueChanged(dp, oldValue, newValue);
-            }
-        }
-
         internal virtual void OnValueChanged(DependencyProperty dp, object oldValue, object newValue)
         {
             if (dp.Metadata.PropertyChangedCallback != null)

@@ -253,6 +253,13 @@ namespace System.Windows
             }
         }
 
+        /// <summary>An element that held oldChild now holds newChild instead: it is newChild's parent, no longer oldChild's.</summary>
+        internal void ReplaceChild(object oldChild, object newChild)
+        {
+            (oldChild as FrameworkElement)?.SetParent(null);
+            (newChild as FrameworkElement)?.SetParent(this);
+        }
+
         /// <summary>Raises Loaded on this element and those below it that have not had it.</summary>
         internal void RaiseLoaded()
         {

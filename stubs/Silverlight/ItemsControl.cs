@@ -141,9 +141,8 @@ namespace System.Windows.Controls
             get { return _header; }
             set
             {
-                (_header as FrameworkElement)?.SetParent(null);
+                ReplaceChild(_header, value);
                 _header = value;
-                (_header as FrameworkElement)?.SetParent(this);
             }
         }
 
