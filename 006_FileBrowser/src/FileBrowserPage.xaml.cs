@@ -433,7 +433,7 @@ namespace FileBrowser
         private void RenameFileButtonClick(object sender, RoutedEventArgs e)
         {
             // Rename is done by editing the name cell in place. The cell's two-way binding on
-            // NodeDisplayName carries the new name.
+            // NodeName carries the new name.
             _fileDetailsGrid.BeginEdit();
         }
 

@@ -181,7 +181,7 @@ namespace NationalInstruments.Config.Software
 
         private void InstalledSoftwareQuery_Callback(QueryCompletedArgs args)
         {
-            // NoneFound is the success code for every query in this page. Corrupt is not shown as
+            // None is the success code for every query in this page. Corrupt is not shown as
             // a warning.
             if (args.ErrorCode == QueryErrorCode.None)
             {

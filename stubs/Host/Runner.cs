@@ -262,14 +262,6 @@ namespace Host
             }
         }
 
-        /// <summary>The text that the named element shows, as the screen prints it.</summary>
-        public string Text(string name)
-        {
-            string text = null;
-            _dispatcher.Invoke(() => text = Find(name) == null ? null : TextOf(Find(name)));
-            return text;
-        }
-
         /// <summary>The screen as text: a line an element that is shown.</summary>
         public string Screen()
         {

@@ -11,7 +11,6 @@ namespace System.Windows
 
     public class StartupEventArgs : EventArgs
     {
-        public IDictionary<string, string> InitParams { get; } = new Dictionary<string, string>();
     }
 
     public class ApplicationUnhandledExceptionEventArgs : EventArgs

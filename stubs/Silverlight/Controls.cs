@@ -86,8 +86,6 @@ namespace System.Windows.Controls
 
         public event DependencyPropertyChangedEventHandler IsEnabledChanged;
 
-        public bool IsTabStop { get; set; } = true;
-
         public bool Focus()
         {
             FocusManager.SetFocus(this);
@@ -156,11 +154,6 @@ namespace System.Windows.Controls
         {
             OnNavigatedTo(e);
         }
-
-        internal void RaiseNavigatedFrom(NavigationEventArgs e)
-        {
-            OnNavigatedFrom(e);
-        }
     }
 
     [ContentProperty("Children")]
@@ -198,16 +191,10 @@ namespace System.Windows.Controls
     {
         public static readonly DependencyProperty RowProperty = DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), null);
         public static readonly DependencyProperty ColumnProperty = DependencyProperty.RegisterAttached("Column", typeof(int), typeof(Grid), null);
-        public static readonly DependencyProperty RowSpanProperty = DependencyProperty.RegisterAttached("RowSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
         public static readonly DependencyProperty ColumnSpanProperty = DependencyProperty.RegisterAttached("ColumnSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
 
         public Collection<RowDefinition> RowDefinitions { get; } = new Collection<RowDefinition>();
         public Collection<ColumnDefinition> ColumnDefinitions { get; } = new Collection<ColumnDefinition>();
-
-        public static int GetRow(UIElement element) { return (int)element.GetValue(RowProperty); }
-        public static void SetRow(UIElement element, int value) { element.SetValue(RowProperty, value); }
-        public static int GetColumn(UIElement element) { return (int)element.GetValue(ColumnProperty); }
-        public static void SetColumn(UIElement element, int value) { element.SetValue(ColumnProperty, value); }
     }
 
     [ContentProperty("Child")]
@@ -305,9 +292,6 @@ namespace System.Windows.Controls
     {
         public static readonly DependencyProperty ToolTipProperty =
             DependencyProperty.RegisterAttached("ToolTip", typeof(object), typeof(ToolTipService), null);
-
-        public static object GetToolTip(DependencyObject element) { return element.GetValue(ToolTipProperty); }
-        public static void SetToolTip(DependencyObject element, object value) { element.SetValue(ToolTipProperty, value); }
     }
 }
 

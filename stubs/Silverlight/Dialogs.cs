@@ -68,8 +68,6 @@ namespace System.Windows.Controls
             set { SetValue(TitleProperty, value); }
         }
 
-        public bool HasCloseButton { get; set; } = true;
-
         public bool? DialogResult
         {
             get { return _dialogResult; }
@@ -144,11 +142,6 @@ namespace System.Windows.Controls
 
         public string DefaultExt { get; set; }
         public string Filter { get; set; }
-
-        public string SafeFileName
-        {
-            get { return Path.GetFileName(_path); }
-        }
 
         public bool? ShowDialog()
         {

@@ -44,7 +44,6 @@ namespace System.Windows
         }
 
         public event KeyEventHandler KeyDown;
-        public event KeyEventHandler KeyUp;
         public event RoutedEventHandler GotFocus;
         public event RoutedEventHandler LostFocus;
         public event MouseButtonEventHandler MouseLeftButtonDown;
@@ -60,11 +59,6 @@ namespace System.Windows
         internal void RaiseKeyDown(KeyEventArgs e)
         {
             KeyDown?.Invoke(this, e);
-        }
-
-        internal void RaiseKeyUp(KeyEventArgs e)
-        {
-            KeyUp?.Invoke(this, e);
         }
 
         internal void RaiseGotFocus()
@@ -85,11 +79,6 @@ namespace System.Windows
         internal void RaiseMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             MouseLeftButtonUp?.Invoke(this, e);
-        }
-
-        internal void RaiseMouseMove(MouseEventArgs e)
-        {
-            MouseMove?.Invoke(this, e);
         }
 
         /// <summary>There is no layout here; what it does to elements is brought up to date: the containers of items controls.</summary>
@@ -201,11 +190,6 @@ namespace System.Windows
         public BindingExpression SetBinding(DependencyProperty dp, Binding binding)
         {
             return SetBindingExpression(dp, binding);
-        }
-
-        public BindingExpression GetBindingExpression(DependencyProperty dp)
-        {
-            return GetBindingExpressionOf(dp);
         }
 
         internal override object GetInheritedValue(DependencyProperty dp)

@@ -22,7 +22,6 @@ namespace System.Windows.Input
             Key = key;
         }
         public Key Key { get; private set; }
-        public int PlatformKeyCode { get; internal set; }
         public bool Handled { get; set; }
     }
 
@@ -30,10 +29,6 @@ namespace System.Windows.Input
 
     public class MouseEventArgs : RoutedEventArgs
     {
-        public Point GetPosition(UIElement relativeTo)
-        {
-            return new Point();
-        }
     }
 
     public delegate void MouseButtonEventHandler(object sender, MouseButtonEventArgs e);
@@ -47,11 +42,6 @@ namespace System.Windows.Input
     {
         private static object _focused;
 
-        public static object GetFocusedElement()
-        {
-            return _focused;
-        }
-
         internal static void SetFocus(UIElement element)
         {
             if (_focused == element)
@@ -63,19 +53,5 @@ namespace System.Windows.Input
             old?.RaiseLostFocus();
             element?.RaiseGotFocus();
         }
-    }
-}
-
-namespace System.Windows
-{
-    public struct Point
-    {
-        public Point(double x, double y)
-        {
-            X = x;
-            Y = y;
-        }
-        public double X { get; set; }
-        public double Y { get; set; }
     }
 }

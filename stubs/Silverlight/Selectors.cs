@@ -79,10 +79,6 @@ namespace System.Windows.Controls
     {
     }
 
-    public class ComboBoxItem : ContentControl
-    {
-    }
-
     public class TabControl : Selector
     {
     }

@@ -17,7 +17,7 @@ namespace FrontEnd.Tests
 
         private string Output
         {
-            get { return _session.Runner.Text("_consoleOutput"); }
+            get { return _session.Text("_consoleOutput"); }
         }
 
         private void Append(string text)

@@ -22,7 +22,7 @@ namespace FrontEnd.Tests
 
         private string Response
         {
-            get { return _session.Runner.Text("_responseTextBox"); }
+            get { return _session.Text("_responseTextBox"); }
         }
 
         [Fact]
@@ -36,7 +36,7 @@ namespace FrontEnd.Tests
             _session.Do("edit _terminalsDataGrid 7");
             _session.Do("type _contentTextBox x=1");
             _session.Do("click _submitButton");
-            string request = _session.Runner.Text("_requestTextBox");
+            string request = _session.Text("_requestTextBox");
             Assert.Contains("Method: : GET", request);
             Assert.Contains("a: 5\nb: 7", request);
             Assert.Contains("Status Code: : 200 OK", Response);

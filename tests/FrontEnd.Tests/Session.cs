@@ -76,6 +76,29 @@ namespace FrontEnd.Tests
             get { return Runner.Screen(); }
         }
 
+        /// <summary>The text that the named element shows, read off the screen as the runner prints it.</summary>
+        public string Text(string name)
+        {
+            string[] lines = Screen.Split('\n');
+            for (int i = 0; i < lines.Length; i++)
+            {
+                int start = lines[i].IndexOf(" #" + name + " \"");
+                if (start < 0)
+                {
+                    continue;
+                }
+                // Further lines of the text follow at the element's indent, behind "  | ".
+                string indent = lines[i].Substring(0, lines[i].Length - lines[i].TrimStart().Length) + "  | ";
+                string text = lines[i].Substring(start + name.Length + 4);
+                while (i + 1 < lines.Length && lines[i + 1].StartsWith(indent))
+                {
+                    text += "\n" + lines[++i].Substring(indent.Length);
+                }
+                return text.Substring(0, text.LastIndexOf('"'));
+            }
+            return null;
+        }
+
         public void Dispose()
         {
             Runner.Dispose();

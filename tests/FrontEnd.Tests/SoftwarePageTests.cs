@@ -121,7 +121,7 @@ namespace FrontEnd.Tests
             _session.Do("check InstallOptionsPage_InstallRSSOption");
             _session.Do("select InstallRSSOption_ComboBox Scope Software Set");
             _session.Do("click InstallOptionsPage_NextButton");
-            Assert.StartsWith("The software cannot be installed: a dependency is missing.\nScope Driver 14.0 requires scope-firmware", _session.Runner.Text("MessageBody"));
+            Assert.StartsWith("The software cannot be installed: a dependency is missing.\nScope Driver 14.0 requires scope-firmware", _session.Text("MessageBody"));
             Assert.Contains("StackPanel #InstallOptionsPage", _session.Screen);
         }
 

@@ -118,7 +118,7 @@ namespace FrontEnd.Tests
             _session.Do("select OpenCsrsGrid logger.example.local");
             Assert.Contains("TextBlock #CsrCountryText \"US\"", _session.Screen);
             Assert.Contains("TextBlock #CsrOrganizationText \"Test Lab\"", _session.Screen);
-            Assert.StartsWith("-----BEGIN CERTIFICATE REQUEST-----", _session.Runner.Text("CsrTextBox"));
+            Assert.StartsWith("-----BEGIN CERTIFICATE REQUEST-----", _session.Text("CsrTextBox"));
             Assert.True(File.Exists(System.IO.Path.Combine(_session.Data, "webservers", "csrs", "2.txt")));
         }
     }

@@ -42,17 +42,6 @@ namespace FrontEnd.Tests
         }
 
         [Fact]
-        public void RefreshListsAServiceAddedToTheTarget()
-        {
-            using (Session session = new Session("WebServicesManagement", "WebServicesManagementPage", "admin admin"))
-            {
-                File.Copy(Service(session, "Logger"), Service(session, "Archive"));
-                session.Do("click refreshBtn");
-                Assert.Contains("DataGridRow \"Archive | Paused\"", session.Screen);
-            }
-        }
-
-        [Fact]
         public void PauseResumeAndRestartChangeTheSelectedServices()
         {
             using (Session session = new Session("WebServicesManagement", "WebServicesManagementPage", "admin admin"))

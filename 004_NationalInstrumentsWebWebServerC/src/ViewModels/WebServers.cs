@@ -108,38 +108,43 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                 return;
             }
             string name = names.Dequeue();
-            Get("/LVWSSysAdmin/WebServers/" + name + "/Config", config => Get("/LVWSSysAdmin/WebServers/" + name + "/IsEnabled", enabled =>
+            Get("/LVWSSysAdmin/WebServers/" + name + "/Config", config =>
             {
                 WebServerConfigModel model = WebServerConfigModel.Deserialize(config);
-                SharedWebServerSettings server;
                 if (name == SystemServerId)
                 {
                     SystemWebServer = new SystemWebServerSettingsViewModel(_dispatcherObj, CertificateList, this);
-                    server = SystemWebServer;
-                    server.SSLInstalled = _sslInstalled;
+                    SystemWebServer.SSLInstalled = _sslInstalled;
                     SystemWebServer.InitializeWithOS(model, _targetOS);
                     FireSystemPropertyChanged();
+                    ServerLoaded(SystemWebServer, names);
+                    return;
                 }
-                else
+                // Only an Application server's enabled state is read from the target.
+                Get("/LVWSSysAdmin/WebServers/" + name + "/IsEnabled", enabled =>
                 {
                     ApplicationWebServerSettingsViewModel application = new ApplicationWebServerSettingsViewModel(_dispatcherObj, CertificateList, name, this);
-                    server = application;
                     application.Initialize(model);
                     application.Initializing = true;
                     application.SSLInstalled = _sslInstalled;
                     application.IsEnabled = bool.Parse(enabled.Trim());
                     application.Initializing = false;
                     ApplicationWebServers.Add(application);
-                }
-                server.PropertyChanged += (sender, e) =>
+                    ServerLoaded(application, names);
+                });
+            });
+        }
+
+        private void ServerLoaded(SharedWebServerSettings server, Queue<string> names)
+        {
+            server.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "ConfigChangesCanBeApplied")
                 {
-                    if (e.PropertyName == "ConfigChangesCanBeApplied")
-                    {
-                        OnPropertyChanged("ConfigChangesCanBeApplied");
-                    }
-                };
-                LoadServers(names);
-            }));
+                    OnPropertyChanged("ConfigChangesCanBeApplied");
+                }
+            };
+            LoadServers(names);
         }
 
         public void FireSystemPropertyChanged()

@@ -76,8 +76,6 @@ namespace NationalInstruments.Config.Software.Models
             }
         }
 
-        public bool IsSiwsAvailable { get; private set; }
-
         /// <summary>
         /// The image servers the repository combo box lists, the "no server" entry first.
         /// </summary>
@@ -258,7 +256,6 @@ namespace NationalInstruments.Config.Software.Models
         /// </summary>
         public void SetIsSiwsAvailable(QueryErrorCode errorCode, Exception ex)
         {
-            IsSiwsAvailable = errorCode == QueryErrorCode.None;
         }
 
         public void SetupHTTPRequestAsPost(WebRequest request, string contentType)

@@ -370,7 +370,7 @@ namespace NationalInstruments.Config.Software.Models
 
         /// <summary>
         /// Accepts any Enum so both error code types share one lookup. Null, other enum types and
-        /// unmapped values, including NoError, return null.
+        /// unmapped values, including Success, return null.
         /// </summary>
         public static string MapErrorCodeToMessage(Enum errorCode)
         {
