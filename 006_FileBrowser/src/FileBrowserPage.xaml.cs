@@ -1342,7 +1342,8 @@ namespace FileBrowser
                     // already existing gives "Copy-Copy-a.txt".
                     while (list.Count() > 0)
                     {
-                        copiedFiles = from file in list select CopyConflictPrefix + file;
+                        List<string> clashing = list.ToList();
+                        copiedFiles = (from file in copiedFiles select clashing.Contains(file) ? CopyConflictPrefix + file : file).ToList();
                         list = copiedFiles.Intersect(filesList);
                     }
                     CopyFiles(_editOperation.Files, _currentFileBrowserPath, copiedFiles.ToArray());
@@ -1825,9 +1826,9 @@ namespace FileBrowser
 
                     StreamReader sr = new StreamReader(file);
                     // The detected encoding is kept so that saving writes the text back in the
-                    // same encoding at line 1812.
-                    newEditWindow.TextEncoding = sr.CurrentEncoding;
+                    // same encoding.
                     newEditWindow.Text = sr.ReadToEnd();
+                    newEditWindow.TextEncoding = sr.CurrentEncoding;
                     newEditWindow.Title = StringLibrary.EditFileDialogTitle + " " + _editingFile;
                     newEditWindow.ShowDialog();
 

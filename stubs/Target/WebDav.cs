@@ -3,7 +3,8 @@
 //                        each entry with href, displayname, resourcetype, getlastmodified and, for
 //                        files, getcontentlength; folder hrefs have no trailing slash
 //   GET, PUT (create or overwrite), MKCOL, DELETE (a folder with its content),
-//   MOVE and COPY to the absolute Destination header, replacing what is there
+//   MOVE and COPY to the absolute Destination header, replacing what is there; 403 for a
+//                        Destination that is the source, holds it or lies inside it
 // Reading takes the FSRead permission, changing FSWrite.
 using System;
 using System.Globalization;
@@ -118,22 +119,25 @@ namespace Target
                         Answer(context, exists ? 409 : 404, "Cannot " + method);
                         return true;
                     }
-                    bool replaced = Directory.Exists(destination) || File.Exists(destination);
-                    if (destination != local)
+                    char separator = Path.DirectorySeparatorChar;
+                    if ((local + separator).StartsWith(destination + separator) || (destination + separator).StartsWith(local + separator))
                     {
-                        Delete(destination);
-                        if (method == "MOVE" && isFolder)
-                        {
-                            Directory.Move(local, destination);
-                        }
-                        else if (method == "MOVE")
-                        {
-                            File.Move(local, destination);
-                        }
-                        else
-                        {
-                            Copy(local, destination);
-                        }
+                        Answer(context, 403, "Cannot " + method + " onto itself");
+                        return true;
+                    }
+                    bool replaced = Directory.Exists(destination) || File.Exists(destination);
+                    Delete(destination);
+                    if (method == "MOVE" && isFolder)
+                    {
+                        Directory.Move(local, destination);
+                    }
+                    else if (method == "MOVE")
+                    {
+                        File.Move(local, destination);
+                    }
+                    else
+                    {
+                        Copy(local, destination);
                     }
                     Answer(context, replaced ? 204 : 201, "");
                     return true;

@@ -108,16 +108,17 @@ namespace FrontEnd.Tests
         }
 
         [Fact]
-        public void EditingATextFileAndSavingItChangesItOnDisk()
+        public void EditingATextFileAndSavingItChangesItOnDiskInItsOwnEncoding()
         {
+            File.WriteAllText(Disk("config/settings.ini"), File.ReadAllText(Disk("config/settings.ini")), System.Text.Encoding.Unicode);
             Open("/files/config");
             _session.Do("select _fileDetailsGrid /files/config/settings.ini");
             _session.Do("click EditFileButton");
             Assert.Contains("TextBox #EditTextBox \"[main]", _session.Screen);
             _session.Do("type EditTextBox [main]\\nmode=manual\\n");
             _session.Do("click SaveButton");
-            Assert.Equal("[main]\nmode=manual\n", File.ReadAllText(Disk("config/settings.ini")));
-            Assert.Contains("DataGridRow \"/files/config/settings.ini | 19 | ", _session.Screen);
+            Assert.Equal("[main]\nmode=manual\n", File.ReadAllText(Disk("config/settings.ini"), System.Text.Encoding.Unicode));
+            Assert.Contains("DataGridRow \"/files/config/settings.ini | 38 | ", _session.Screen);
         }
 
         [Fact]
@@ -127,9 +128,13 @@ namespace FrontEnd.Tests
             _session.Do("select _fileDetailsGrid /files/data/readme.txt");
             _session.Do("click CopyFileButton");
             _session.Do("click PasteFileButton");
-            _session.Do("click PasteFileButton");
             Assert.Equal("first line\nsecond line\n", File.ReadAllText(Disk("data/Copy-readme.txt")));
+            // Each file takes prefixes until its own name is free.
+            _session.Do("select _fileDetailsGrid /files/data/readme.txt /files/data/sample.bin");
+            _session.Do("click CopyFileButton");
+            _session.Do("click PasteFileButton");
             Assert.True(File.Exists(Disk("data/Copy-Copy-readme.txt")));
+            Assert.True(File.Exists(Disk("data/Copy-sample.bin")));
 
             Open("/files/config");
             _session.Do("click PasteFileButton");
@@ -214,12 +219,23 @@ namespace FrontEnd.Tests
             Assert.True(File.Exists(Disk("config/main.ini")));
             Assert.False(File.Exists(Disk("config/settings.ini")));
 
-            Assert.Contains("DataGridRow \"/files/config/settings.ini | 17 | ", _session.Screen);
-            Assert.Empty(_session.Do("select _fileDetailsGrid /files/config/settings.ini"));
+            Assert.Contains("DataGridRow \"/files/config/main.ini | 17 | ", _session.Screen);
+
+            // The target refuses a name that is the folder itself or the one above it, and the old name comes back.
+            foreach (string name in new[] { "", ".." })
+            {
+                _session.Do("click RenameFileButton");
+                Assert.Contains("403 Forbidden", _session.Do("edit _fileDetailsGrid " + name));
+                Assert.Contains("DataGridRow \"/files/config/main.ini | 17 | ", _session.Screen);
+            }
+            Assert.True(File.Exists(Disk("config/main.ini")));
+
             _session.Do("edit _fileDetailsGrid other.ini");
             Assert.Contains("(error: A file or folder with that name already exists)", _session.Screen);
             _session.Do("edit _fileDetailsGrid bad:name.ini");
-            Assert.Contains("(error: Invalid filename given.", _session.Screen);
+            Assert.Contains("(error: Invalid filename given. The following", _session.Screen);
+            _session.Do("edit _fileDetailsGrid caf\u00e9.ini");
+            Assert.Contains("(error: Invalid filename given. Only ASCII", _session.Screen);
             Assert.True(File.Exists(Disk("config/main.ini")));
         }
 

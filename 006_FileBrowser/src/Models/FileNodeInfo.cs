@@ -11,8 +11,8 @@ using FileBrowser.Arguments;
 namespace FileBrowser.Models
 {
     /// <summary>
-    /// One row of the listing. Within this class, only NodeIcon raises PropertyChanged, and the
-    /// rename callback replaces it on success.
+    /// One row of the listing. Within this class, only NodeIcon and NodeDisplayName raise
+    /// PropertyChanged; the rename callback replaces the icon on success.
     /// </summary>
     public class FileNodeInfo : INotifyPropertyChanged   
     {
@@ -49,6 +49,7 @@ namespace FileBrowser.Models
         }
 
         private BitmapImage _nodeIcon;
+        private string _nodeDisplayName;
         private string _NodeName;
 
         /// <summary>
@@ -101,7 +102,18 @@ namespace FileBrowser.Models
             }
         }
 
-        public string NodeDisplayName { get; set; }
+        public string NodeDisplayName
+        {
+            get
+            {
+                return this._nodeDisplayName;
+            }
+            set
+            {
+                this._nodeDisplayName = value;
+                OnPropertyChanged("NodeDisplayName");
+            }
+        }
 
         public Nodetype NodeType { get; private set; }
         
@@ -181,6 +193,7 @@ namespace FileBrowser.Models
                     // puts them back if the request fails.
                     _NodeName = value;
                     FullPath = App.PathHelper.Join(paths[0], _NodeName);
+                    NodeDisplayName = FullPath.Replace("%5C", "\\");
                 } 
             }
         }
@@ -204,6 +217,7 @@ namespace FileBrowser.Models
             {
                 _NodeName = callbackArgs.OldName;
                 FullPath = App.PathHelper.Join(callbackArgs.Path, callbackArgs.OldName);
+                NodeDisplayName = FullPath.Replace("%5C", "\\");
                 MessageBox.Show(StringLibrary.ErrorDialogMessageText + errorString,
                                 StringLibrary.ErrorDialogTitleText, MessageBoxButton.OK);
             }
