@@ -6,7 +6,8 @@
 //   GET /LVWSSslAdmin/certificates      certificates.xml
 //   GET /LVWSSslAdmin/open_csrs         Count=N, then for each: RequestInstance=i, HandleString=csr-N,
 //                                       CommonName, RequestPath (lines end in CRLF)
-//   GET /LVWSSslAdmin/open_csrs/N       the request's fields, then its PEM
+//   GET /LVWSSslAdmin/open_csrs/N       the request's fields, then its PEM, then a line END that
+//                                       closes the reply
 //   POST /LVWSSslAdmin/open_csrs        makes a request from the posted fields (a new RSA key)
 using System;
 using System.Collections.Generic;
@@ -68,7 +69,7 @@ namespace Target
                     Answer(context, 404, "No such request");
                     return true;
                 }
-                Answer(context, 200, File.ReadAllText(file));
+                Answer(context, 200, File.ReadAllText(file) + "END\r\n");
                 return true;
             }
             StringBuilder list = new StringBuilder("Count=" + handles.Count + "\r\n");

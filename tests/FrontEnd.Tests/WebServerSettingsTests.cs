@@ -59,6 +59,9 @@ namespace FrontEnd.Tests
             Assert.Contains("Button #ApplyButton \"Apply Changes\" (disabled)", _session.Screen);
             _session.Do("select SystemCertificateComboBox Target Certificate");
             Assert.Contains("Button #ApplyButton \"Apply Changes\"\n", _session.Screen);
+            _session.Do("type SystemPortTextBox 443");
+            Assert.Contains("TextBox #SystemPortTextBox \"443\" (error: That port is already in use", _session.Screen);
+            _session.Do("type SystemPortTextBox 8088");
             Apply();
             XElement config = Config("System");
             Assert.Equal("8088", ListenPort("System"));
@@ -78,9 +81,12 @@ namespace FrontEnd.Tests
             Assert.Equal("false", enabled());
             _session.Do("check AppEnabledCheckBox");
             _session.Do("type AppPortTextBox 8097");
+            // A host added to a server that has changes already leaves them to be applied.
+            _session.Do("click AddVirtualHostButton");
             Apply();
             Assert.Equal("true", enabled());
             Assert.Equal("8097", ListenPort("Application"));
+            Assert.Equal(2, Config("Application").Elements("VirtualHost").Count());
         }
 
         [Fact]
@@ -95,6 +101,10 @@ namespace FrontEnd.Tests
             _session.Do("type HostPortTextBox 8095");
             _session.Do("check HostSslEnabledCheckBox");
             _session.Do("select HostCertificateComboBox Test Certificate");
+            // With HTTP off, the only SSL host keeps its SSL.
+            _session.Do("uncheck AppHttpEnabledCheckBox");
+            Assert.Contains("CheckBox #HostSslEnabledCheckBox [x] (disabled)", _session.Screen);
+            _session.Do("check AppHttpEnabledCheckBox");
             _session.Do("select VirtualHostsGrid Reports");
             _session.Do("click RemoveVirtualHostButton");
             Assert.DoesNotContain("Reports", _session.Screen);
@@ -119,6 +129,7 @@ namespace FrontEnd.Tests
             Assert.Contains("TextBlock #CsrCountryText \"US\"", _session.Screen);
             Assert.Contains("TextBlock #CsrOrganizationText \"Test Lab\"", _session.Screen);
             Assert.StartsWith("-----BEGIN CERTIFICATE REQUEST-----", _session.Text("CsrTextBox"));
+            Assert.EndsWith("-----END CERTIFICATE REQUEST-----", _session.Text("CsrTextBox"));
             Assert.True(File.Exists(System.IO.Path.Combine(_session.Data, "webservers", "csrs", "2.txt")));
         }
     }

@@ -130,6 +130,9 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                     application.IsEnabled = bool.Parse(enabled.Trim());
                     application.Initializing = false;
                     ApplicationWebServers.Add(application);
+                    // A host added or removed changes whether the changes can be applied, also
+                    // where the server's own notice is not raised again.
+                    application.VirtualHosts.CollectionChanged += (sender, e) => OnPropertyChanged("ConfigChangesCanBeApplied");
                     ServerLoaded(application, names);
                 });
             });
@@ -173,7 +176,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         public bool DoesPortConflict(int value, SharedWebServerSettings requestor)
         {
             return Servers.Any(server => server.Port == value)
-                || (SystemWebServer != null && SystemWebServer.DefaultSslPort == value && requestor != SystemWebServer)
+                || (SystemWebServer != null && SystemWebServer.DefaultSslPort == value)
                 || ApplicationWebServers.Any(server => server.VirtualHosts.Any(host => host.Port == value));
         }
 
@@ -203,11 +206,11 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
             server.PushChangesIntoModel(server.Model);
             PostConfigCompleteArgs args = new PostConfigCompleteArgs
             {
-                PostRequest = Post("/LVWSSysAdmin/WebServers/" + server.ServerId + "/Config", server.Model.Serialize()),
+                PostRequest = Post("/LVWSSysAdmin/WebServers/" + server.ServerId + "/Config"),
                 ViewModel = server,
                 WaitDlg = waitDialog
             };
-            Send(args.PostRequest, response =>
+            Send(args.PostRequest, server.Model.Serialize(), response =>
             {
                 Action posted = () =>
                 {
@@ -217,7 +220,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                 };
                 if (args.ViewModel.IsEnabledChanged)
                 {
-                    Send(Post("/LVWSSysAdmin/WebServers/" + server.ServerId + "/IsEnabled", args.ViewModel.IsEnabled ? "true" : "false"), enabled => posted(), () => args.WaitDlg.Close());
+                    Send(Post("/LVWSSysAdmin/WebServers/" + server.ServerId + "/IsEnabled"), args.ViewModel.IsEnabled ? "true" : "false", enabled => posted(), () => args.WaitDlg.Close());
                 }
                 else
                 {
@@ -232,7 +235,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         /// </summary>
         public void CreateCsr()
         {
-            Send(Post("/LVWSSslAdmin/open_csrs", NewCsr.SerializeCsrForPOST()), response =>
+            Send(Post("/LVWSSslAdmin/open_csrs"), NewCsr.SerializeCsrForPOST(), response =>
             {
                 OpenCsrList.Clear();
                 OpenCsrViewModel.GetOpenCsrs(this, _dispatcherObj.Dispatcher);
@@ -241,17 +244,36 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
 
         #endregion
 
-        private WebRequest Post(string path, string body)
+        private WebRequest Post(string path)
         {
             WebRequest request = NIAuthenticator.Instance.CreateWebRequest(new Uri(App.HttpScheme + App.ServerIP + path));
             request.Method = "POST";
             request.ContentType = "text/xml";
-            byte[] bytes = Encoding.UTF8.GetBytes(body);
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(bytes, 0, bytes.Length);
-            }
             return request;
+        }
+
+        /// <summary>
+        /// Writes the body once the request stream is ready, then sends the request.
+        /// </summary>
+        private void Send(WebRequest request, string body, Action<string> then, Action failed)
+        {
+            request.BeginGetRequestStream(result =>
+            {
+                try
+                {
+                    using (Stream stream = request.EndGetRequestStream(result))
+                    {
+                        byte[] bytes = Encoding.UTF8.GetBytes(body);
+                        stream.Write(bytes, 0, bytes.Length);
+                    }
+                }
+                catch (WebException e)
+                {
+                    Failed(e, failed);
+                    return;
+                }
+                Send(request, then, failed);
+            }, request);
         }
 
         private void Get(string path, Action<string> then)
@@ -277,16 +299,21 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                 }
                 catch (WebException e)
                 {
-                    _dispatcherObj.Dispatcher.BeginInvoke(() =>
-                    {
-                        if (failed != null)
-                        {
-                            failed();
-                        }
-                        MessageBox.Show(string.Format(CultureInfo.CurrentCulture, StringLibrary.WebServiceConfigErrorDialogFormatText, e.Message), StringLibrary.WebServiceErrorDialogTitle, MessageBoxButton.OK);
-                    });
+                    Failed(e, failed);
                 }
             }, request);
+        }
+
+        private void Failed(WebException e, Action failed)
+        {
+            _dispatcherObj.Dispatcher.BeginInvoke(() =>
+            {
+                if (failed != null)
+                {
+                    failed();
+                }
+                MessageBox.Show(string.Format(CultureInfo.CurrentCulture, StringLibrary.WebServiceConfigErrorDialogFormatText, e.Message), StringLibrary.WebServiceErrorDialogTitle, MessageBoxButton.OK);
+            });
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
