@@ -273,6 +273,12 @@ namespace System.Windows.Controls
             Select(0, Text.Length);
         }
 
+        /// <summary>A null text, as a binding to a null value gives, is empty.</summary>
+        internal override object CoerceValue(DependencyProperty dp, object value)
+        {
+            return dp == TextProperty && value == null ? "" : value;
+        }
+
         private void OnTextChanged()
         {
             SelectionStart = Math.Min(SelectionStart, Text.Length);

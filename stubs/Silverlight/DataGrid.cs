@@ -302,7 +302,13 @@ namespace System.Windows.Controls
             {
                 return false;
             }
-            // An editor whose value was refused stays open, as the grid keeps an invalid cell.
+            // On commit the editor's values go to their sources, as Silverlight's grid does, so an
+            // untouched editor is checked too. One whose value was refused stays open, as the grid
+            // keeps an invalid cell.
+            if (action == DataGridEditAction.Commit)
+            {
+                UpdateSources(Editor);
+            }
             if (action == DataGridEditAction.Commit && Validation.GetHasError(Editor))
             {
                 return false;
@@ -314,13 +320,25 @@ namespace System.Windows.Controls
             return true;
         }
 
-        /// <summary>Selects the given items (the user's click, with Ctrl for more than one).</summary>
+        private static void UpdateSources(UIElement element)
+        {
+            foreach (BindingExpression expression in element.BindingExpressions.Where(e => e.ParentBinding.Mode == BindingMode.TwoWay).ToArray())
+            {
+                expression.UpdateSource();
+            }
+            foreach (UIElement child in element.ElementChildren)
+            {
+                UpdateSources(child);
+            }
+        }
+
+        /// <summary>Selects the given items (the user's click, with Ctrl for more than one). An edit
+        /// that is refused keeps the selection where it is.</summary>
         internal void Select(IList<object> items)
         {
-            if (_editingRow != null)
+            if (_editingRow != null && !CommitEdit())
             {
-                CommitEdit();
-                CancelEdit();
+                return;
             }
             object[] old = SelectedItems.Cast<object>().ToArray();
             _selecting = true;

@@ -143,12 +143,19 @@ namespace System.Windows
 
         public void SetValue(DependencyProperty dp, object value)
         {
+            value = CoerceValue(dp, value);
             object oldValue = GetValue(dp);
             _values[dp] = value;
             if (!Equals(oldValue, value))
             {
                 OnValueChanged(dp, oldValue, value);
             }
+        }
+
+        /// <summary>The value a property takes when it is given this one.</summary>
+        internal virtual object CoerceValue(DependencyProperty dp, object value)
+        {
+            return value;
         }
 
         internal virtual void OnValueChanged(DependencyProperty dp, object oldValue, object newValue)

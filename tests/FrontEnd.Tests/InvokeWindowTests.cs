@@ -89,6 +89,14 @@ namespace FrontEnd.Tests
             _session.Do("click _submitButton");
             Assert.Contains("<Name>X-Test</Name>\n    <Value>hello</Value>", Response);
 
+            // A name left untouched is refused when the user moves to another row.
+            _session.Do("click _addHeaderButton");
+            _session.Do("select _headersDataGrid X-Test");
+            Assert.Contains("(error: The header name or value cannot be an empty string.)", _session.Screen);
+            Assert.Contains("Button #_submitButton \"Execute\" (disabled)", _session.Screen);
+            _session.Do("edit _headersDataGrid X-Other");
+            _session.Do("edit _headersDataGrid v");
+
             _session.Do("select _headersDataGrid X-Test");
             _session.Do("click _removeHeaderButton");
             Assert.DoesNotContain("X-Test", _session.Runner.Screen().Split("_requestTextBox")[0]);

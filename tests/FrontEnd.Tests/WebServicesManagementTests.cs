@@ -108,6 +108,7 @@ namespace FrontEnd.Tests
             using (Session session = new Session("WebServicesManagement", "WebServicesManagementPage", "admin admin", sslOnly))
             {
                 Assert.Contains("TextBlock \"You cannot manage Web Services bundled", session.Screen);
+                Assert.Contains("Button #refreshBtn \"Refresh\" (disabled)", session.Screen);
                 Assert.DoesNotContain("DataGridRow", session.Screen);
             }
             using (Session session = new Session("WebServicesManagement", "WebServicesManagementPage", "viewer viewer"))
@@ -117,6 +118,12 @@ namespace FrontEnd.Tests
                 Assert.Contains("TextBlock \"You must supply an API key with undeploy Web Services permissions.\"", screen);
                 Assert.DoesNotContain("View Web Services permissions", screen);
                 Assert.Contains("DataGridRow \"Calculator | Running\"", screen);
+                session.Do("select WebServicesGrid Calculator");
+                screen = session.Screen;
+                Assert.Contains("Button #refreshBtn \"Refresh\"\n", screen);
+                Assert.Contains("Button #pauseBtn \"Pause\" (disabled)", screen);
+                Assert.Contains("Button #restartBtn \"Restart\" (disabled)", screen);
+                Assert.Contains("Button #undeployBtn \"Undeploy\" (disabled)", screen);
             }
             using (Session session = new Session("WebServicesManagement", "WebServicesManagementPage", "guest guest"))
             {
