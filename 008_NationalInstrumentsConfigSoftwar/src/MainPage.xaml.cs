@@ -39,9 +39,8 @@ namespace NationalInstruments.Config.Software
             _softwareModel.HasPermissionFSRead = ExternalHostApp.Current.Authenticator.HasPermission(FSReadPermissionName);
             //set up the layoutroot with the datacontext
             LayoutRoot.DataContext = _softwareModel;
-            _softwareModel.StartImageServersQuery(ImageServersQuery_Callback);
             _pageHistory = new LinkedList<FrameworkElement>();
-			ResetPageHistory(true);
+			RefreshPage();
         }
 
         #region PageControl
@@ -107,21 +106,28 @@ namespace NationalInstruments.Config.Software
             if (_pageHistory.Last != null) { _pageHistory.Last.Value.Visibility = Visibility.Collapsed; }
             _pageHistory.Clear();
             _pageHistory.AddLast(InstalledSoftwarePage);
-            // With refresh, RefreshInstalledSoftware locks the page and starts the query, and the
-            // first page shows again unless the progress page is over it. Without refresh, the
-            // first page is only made visible again.
+            // With refresh, RefreshInstalledSoftware locks the page and starts the query. Without
+            // refresh, the first page is only made visible again.
             if (refresh)
             {
-                if (UpdateProgressPage.Visibility != Visibility.Visible)
-                {
-                    InstalledSoftwarePage.Visibility = Visibility.Visible;
-                }
                 RefreshInstalledSoftware();
             }
             else
             {
                 InstalledSoftwarePage.Visibility = Visibility.Visible;
             }
+        }
+
+        /// <summary>
+        /// Resets the page on open and after a sign-in or sign-out: the installed software, the
+        /// image servers, and a progress check, which shows the progress page while an update
+        /// runs on the target and the installed software page otherwise.
+        /// </summary>
+        private void RefreshPage()
+        {
+            ResetPageHistory(true);
+            _softwareModel.StartImageServersQuery(ImageServersQuery_Callback);
+            _softwareModel.ProgressManager.StartUpdateProgressQuery(UpdateProgressQuery_Callback, null);
         }
 
         #endregion
@@ -177,6 +183,12 @@ namespace NationalInstruments.Config.Software
         private void ImageServersQuery_Callback(QueryCompletedArgs args)
         {
             InstalledSoftwarePage_RTRepoComboBox.SelectedItem = _softwareModel.RTImageServer;
+        }
+
+        private void UpdateProgressQuery_Callback(QueryCompletedArgs args)
+        {
+            // The check shows its result through UpdateProgressChecked, and Done refreshes the
+            // installed software after an update that it followed.
         }
 
         private void InstalledSoftwareQuery_Callback(QueryCompletedArgs args)
@@ -507,13 +519,13 @@ namespace NationalInstruments.Config.Software
             // the installed software list, is marshalled to the dispatcher.
             if (this.Dispatcher.CheckAccess())
             {
-                ResetPageHistory(true);
+                RefreshPage();
             }
             else
             {
                 Deployment.Current.Dispatcher.BeginInvoke(delegate()
                     {
-                        ResetPageHistory(true);
+                        RefreshPage();
                     }
                 );
             }
@@ -549,6 +561,7 @@ namespace NationalInstruments.Config.Software
         private void InstalledSoftwarePage_RefreshButton_Click(object sender, RoutedEventArgs e)
         {
             RefreshInstalledSoftware();
+            _softwareModel.ProgressManager.StartUpdateProgressQuery(UpdateProgressQuery_Callback, null);
         }
 
         private void InstalledSoftwarePage_AddRemoveSoftwareButton_Click(object sender, RoutedEventArgs e)

@@ -58,6 +58,12 @@ namespace System.Windows.Data
 
         public object DataItem { get; private set; }
 
+        /// <summary>True while the binding sets its target.</summary>
+        internal bool UpdatingTarget
+        {
+            get { return _updatingTarget; }
+        }
+
         internal void Attach()
         {
             _target.ValueChanged += TargetChanged;

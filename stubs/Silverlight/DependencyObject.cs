@@ -144,6 +144,14 @@ namespace System.Windows
         public void SetValue(DependencyProperty dp, object value)
         {
             value = CoerceValue(dp, value);
+            // A local value takes the place of a one-way binding, as in Silverlight; a two-way
+            // binding stays and takes the value to its source.
+            BindingExpression binding;
+            if (_bindings.TryGetValue(dp, out binding) && binding.ParentBinding.Mode != BindingMode.TwoWay && !binding.UpdatingTarget)
+            {
+                binding.Detach();
+                _bindings.Remove(dp);
+            }
             object oldValue = GetValue(dp);
             _values[dp] = value;
             if (!Equals(oldValue, value))

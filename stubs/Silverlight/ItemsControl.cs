@@ -218,6 +218,25 @@ namespace System.Windows.Controls
             }
             SelectedItemChanged?.Invoke(this, new RoutedPropertyChangedEventArgs<object>(old, SelectedItem) { OriginalSource = this });
         }
+
+        /// <summary>The selected item, once it has left the items, is no longer selected, as in Silverlight.</summary>
+        protected override void SourceCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            base.SourceCollectionChanged(sender, e);
+            if (_selectedContainer != null && _selectedContainer.Item != null && !Holds(this, SelectedItem))
+            {
+                object old = SelectedItem;
+                _selectedContainer.IsSelected = false;
+                _selectedContainer = null;
+                SelectedItem = null;
+                SelectedItemChanged?.Invoke(this, new RoutedPropertyChangedEventArgs<object>(old, null) { OriginalSource = this });
+            }
+        }
+
+        private static bool Holds(ItemsControl control, object item)
+        {
+            return control.ItemContainerGenerator.Containers.Any(pair => pair.Key == item || (pair.Value is ItemsControl child && Holds(child, item)));
+        }
     }
 
     public class TreeViewItem : HeaderedItemsControl

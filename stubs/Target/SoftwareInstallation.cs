@@ -99,7 +99,7 @@ namespace Target
                         Answer(context, 409, "An update is under way");
                         return true;
                     }
-                    StartUpdate(body, call == "format");
+                    StartUpdate(body, call == "format", installed);
                     answer = new XElement("RESULT", new XAttribute("Result", 0));
                     break;
                 case "cancelaction":
@@ -184,7 +184,7 @@ namespace Target
                     }
                 }
                 install = WithDependencies(packages, repository, new XElement("INSTALLED"), broken);
-                uninstall = installed.Elements("SOFTPKG").Where(p => (string)p.Attribute("TYPE") != "STARTUP" && !install.Any(i => NameOf(i) == NameOf(p))).ToList();
+                uninstall = ReplacedBySet(installed, install);
             }
             else
             {
@@ -200,6 +200,12 @@ namespace Target
                 return Result(body.Name.LocalName, failure, new XElement("BROKENDEPENDENCIES", broken));
             }
             return Result(body.Name.LocalName, InstallUninstall.Success, new XElement("WSINSTALL", install), new XElement("WSUNINSTALL", uninstall));
+        }
+
+        /// <summary>The installed packages, but for the startup application, that a software set of these packages replaces.</summary>
+        private static List<XElement> ReplacedBySet(XElement installed, List<XElement> install)
+        {
+            return installed.Elements("SOFTPKG").Where(p => (string)p.Attribute("TYPE") != "STARTUP" && !install.Any(i => NameOf(i) == NameOf(p))).ToList();
         }
 
         private static XElement SoftwareSetAddons(XElement set, XElement repository)
@@ -234,28 +240,39 @@ namespace Target
                 new XElement("ADDONDEPENDENCIES", dependencies), new XElement("BROKENDEPENDENCIES", broken));
         }
 
-        /// <summary>Runs an update or a format step by step, reporting each step as the current update.</summary>
-        private void StartUpdate(XElement command, bool format)
+        /// <summary>Runs an update or a format step by step, reporting each step as the current update,
+        /// the first one from the start.</summary>
+        private void StartUpdate(XElement command, bool format, XElement installed)
         {
             string id = NameOf(command);
             string start = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " +0000";
             List<XElement> install = command.Descendants("WSINSTALL").Elements("SOFTPKG").Concat(command.Elements("WSSOFTWARESET").Elements("SOFTPKG")).ToList();
             List<XElement> uninstall = command.Descendants("WSUNINSTALL").Elements("SOFTPKG").ToList();
+            if (command.Element("WSSOFTWARESET") != null)
+            {
+                // What the set replaces, as the can-install answer named it.
+                uninstall.AddRange(ReplacedBySet(installed, install));
+            }
             List<XElement> components = install.Concat(uninstall).ToList();
+            Action<int> step = i =>
+            {
+                if (!format)
+                {
+                    XElement component = components.Count == 0 ? new XElement("SOFTPKG") : components[i];
+                    _currentUpdate.ReplaceNodes(new XElement("SoftwareUpdate", new XAttribute("TotalComponents", components.Count),
+                        new XElement("Component", new XAttribute("Order", i + 1), new XAttribute("Title", (string)component.Element("TITLE") ?? ""),
+                            new XElement("Status", new XAttribute("Id", i < install.Count ? "SIWS_INST_PROCESS_COMPONENT" : "SIWS_UINST_PROCESS_COMPONENT"), new XElement("Arg", NameOf(component))))));
+                }
+            };
             _currentUpdate = new XElement("CurrentUpdate", new XAttribute("ActionType", format ? "format" : "softwareupdate"), new XAttribute("Id", id), new XAttribute("StartTime", start));
+            step(0);
             new Thread(() =>
             {
                 for (int i = 0; i < Math.Max(1, components.Count); i++)
                 {
                     lock (_lock)
                     {
-                        if (!format)
-                        {
-                            XElement component = components.Count == 0 ? new XElement("SOFTPKG") : components[i];
-                            _currentUpdate.ReplaceNodes(new XElement("SoftwareUpdate", new XAttribute("TotalComponents", components.Count),
-                                new XElement("Component", new XAttribute("Order", i + 1), new XAttribute("Title", (string)component.Element("TITLE") ?? ""),
-                                    new XElement("Status", new XAttribute("Id", i < install.Count ? "SIWS_INST_PROCESS_COMPONENT" : "SIWS_UINST_PROCESS_COMPONENT"), new XElement("Arg", NameOf(component))))));
-                        }
+                        step(i);
                     }
                     Thread.Sleep(StepTime);
                 }

@@ -35,7 +35,17 @@ namespace FrontEnd.Tests
             prepare?.Invoke(Data);
             int port = FreePort();
             Target = TargetServer.Start(port, Data);
-            Runner = new Runner(new Uri("http://127.0.0.1:" + port + "/"), assembly, start, login?.Split(' '));
+            _start = () => new Runner(new Uri("http://127.0.0.1:" + port + "/"), assembly, start, login?.Split(' '));
+            Runner = _start();
+        }
+
+        private readonly Func<Runner> _start;
+
+        /// <summary>Starts the module anew against the same target, as a second browser would.</summary>
+        public void Reopen()
+        {
+            Runner.Dispose();
+            Runner = _start();
         }
 
         public static int FreePort()

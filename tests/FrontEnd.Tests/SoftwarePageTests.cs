@@ -91,7 +91,10 @@ namespace FrontEnd.Tests
         public void UninstallingTheStartupApplication()
         {
             _session.Do("click InstalledSoftwarePage_AddRemoveSoftwareButton");
+            // The details follow the option chosen, also after the software set's were shown.
+            _session.Do("check InstallOptionsPage_InstallRSSOption");
             _session.Do("check InstallOptionsPage_UninstallStartupOption");
+            Assert.Contains("StackPanel #InstallOptionsPage_DetailsPanel\n          TextBlock \"Data Logger\"\n          TextBlock \"1.0\"", _session.Screen);
             _session.Do("click InstallOptionsPage_NextButton");
             Assert.Contains("ItemsControl #ConfirmationPage_UninstallingList \"Data Logger 1.0\"", _session.Screen);
             Update();
@@ -101,6 +104,10 @@ namespace FrontEnd.Tests
         [Fact]
         public void InstallingASoftwareSetWithItsAddons()
         {
+            XElement installed = XElement.Load(Software("installed.xml"));
+            installed.Add(new XElement("SOFTPKG", new XAttribute("NAME", "runtime"), new XAttribute("VERSION", "3.1"), new XAttribute("TYPE", "VISIBLE"), new XElement("TITLE", "Runtime Engine")));
+            installed.Save(Software("installed.xml"));
+            _session.Do("click InstalledSoftwarePage_RefreshButton");
             _session.Do("click InstalledSoftwarePage_AddRemoveSoftwareButton");
             _session.Do("check InstallOptionsPage_InstallRSSOption");
             _session.Do("click InstallOptionsPage_NextButton");
@@ -113,6 +120,7 @@ namespace FrontEnd.Tests
             Assert.Contains("TreeViewItem \"Scope Driver\" [ ]", _session.Screen);
             _session.Do("click RSSAddonsPage_NextButton");
             Assert.Contains("ItemsControl #ConfirmationPage_InstallingList \"Base System 14.0 | Web Server 14.0 | WebDAV Server 14.0\"", _session.Screen);
+            Assert.Contains("ItemsControl #ConfirmationPage_UninstallingList \"Runtime Engine 3.1\"", _session.Screen);
             Update();
             Assert.Equal(new[] { "baseset 14.0", "startup-app 1.0", "base 14.0", "web 14.0", "webdav 14.0" }, Installed());
 
@@ -134,6 +142,27 @@ namespace FrontEnd.Tests
             Assert.Contains("ItemsControl #ConfirmationPage_UninstallingList \"Data Logger 1.0 | Base System 13.0\"", _session.Screen);
             Update();
             Assert.Empty(Installed());
+            _session.Do("click UpdateProgressPage_DoneButton");
+            Assert.Contains("TextBlock #InstalledSoftwarePage_TitleText \"\"", _session.Screen);
+        }
+
+        [Fact]
+        public void APageOpenedWhileAnUpdateRunsShowsItsProgress()
+        {
+            _session.Dispose();
+            _session = new Session("NationalInstruments.Config.Software", "MainPage", "admin admin", data =>
+                File.WriteAllText(System.IO.Path.Combine(data, "software", "repositories", "Long.xml"), new XElement("REPOSITORY",
+                    new XElement("SOFTPKG", new XAttribute("NAME", "big"), new XAttribute("VERSION", "1.0"), new XAttribute("TYPE", "STARTUP"),
+                        Enumerable.Range(0, 12).Select(i => new XElement("DEPENDENCY", new XAttribute("NAME", "lib" + i)))),
+                    Enumerable.Range(0, 12).Select(i => new XElement("SOFTPKG", new XAttribute("NAME", "lib" + i), new XAttribute("VERSION", "1.0")))).ToString()));
+            _session.Do("type InstalledSoftwarePage_RTRepoTextBox Long");
+            _session.Do("click InstalledSoftwarePage_AddRemoveSoftwareButton");
+            _session.Do("click InstallOptionsPage_NextButton");
+            _session.Do("click ConfirmationPage_UpdateButton");
+            _session.Reopen();
+            Assert.Contains("StackPanel #UpdateProgressPage", _session.Screen);
+            Assert.DoesNotContain("StackPanel #InstalledSoftwarePage\n", _session.Screen);
+            Assert.True(_session.Until(() => _session.Screen.Contains("Button #UpdateProgressPage_DoneButton \"Done\"\n"), 10000));
         }
 
         [Fact]
@@ -188,9 +217,11 @@ namespace FrontEnd.Tests
         [Fact]
         public void WhatTheUserMayDoFollowsThePermissions()
         {
+            _session.Dispose();
+            _session = new Session("NationalInstruments.Config.Software", "MainPage", "viewer viewer");
             _session.Do("login guest guest");
             Assert.Contains("TextBlock #MessageBody \"You do not have permission to manage the software of the target.\"", _session.Screen);
-            Assert.Contains("ComboBox #InstalledSoftwarePage_RTRepoComboBox \"Main\" (disabled)", _session.Screen);
+            Assert.Contains("ComboBox #InstalledSoftwarePage_RTRepoComboBox (disabled)", _session.Screen);
             _session.Do("click InstalledSoftwarePage_AddRemoveSoftwareButton");
             Assert.DoesNotContain("#InstallOptionsPage", _session.Screen);
 
