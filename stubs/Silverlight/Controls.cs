@@ -246,8 +246,8 @@ namespace System.Windows.Controls
 
         public string Text
         {
-            get { return (string)GetValue(TextProperty) ?? ""; }
-            set { SetValue(TextProperty, value ?? ""); }
+            get { return (string)GetValue(TextProperty); }
+            set { SetValue(TextProperty, value); }
         }
 
         public bool IsReadOnly
