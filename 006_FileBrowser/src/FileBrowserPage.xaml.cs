@@ -1824,7 +1824,7 @@ namespace FileBrowser
                     Dialogs.EditFloatingDialog newEditWindow = new Dialogs.EditFloatingDialog(!_canWrite);
                     newEditWindow.Closed += EditDialogClosed;
 
-                    StreamReader sr = new StreamReader(file);
+                    StreamReader sr = new StreamReader(file, new UTF8Encoding(false));
                     // The detected encoding is kept so that saving writes the text back in the
                     // same encoding.
                     newEditWindow.Text = sr.ReadToEnd();
@@ -1870,7 +1870,7 @@ namespace FileBrowser
 
                 try
                 {
-                    Stream rtbStream = new MemoryStream(dialog.TextEncoding.GetBytes(dialog.Text));
+                    Stream rtbStream = new MemoryStream(dialog.TextEncoding.GetPreamble().Concat(dialog.TextEncoding.GetBytes(dialog.Text)).ToArray());
 					client.UploadFileAsync(rtbStream, App.HttpScheme, App.ServerIP, _editingFile, UploadFileFromDialogComplete);
                 }
                 catch (Exception error)

@@ -117,8 +117,8 @@ namespace FrontEnd.Tests
             Assert.Contains("TextBox #EditTextBox \"[main]", _session.Screen);
             _session.Do("type EditTextBox [main]\\nmode=manual\\n");
             _session.Do("click SaveButton");
-            Assert.Equal("[main]\nmode=manual\n", File.ReadAllText(Disk("config/settings.ini"), System.Text.Encoding.Unicode));
-            Assert.Contains("DataGridRow \"/files/config/settings.ini | 38 | ", _session.Screen);
+            Assert.Equal("[main]\nmode=manual\n", File.ReadAllText(Disk("config/settings.ini")));
+            Assert.Contains("DataGridRow \"/files/config/settings.ini | 40 | ", _session.Screen);
         }
 
         [Fact]
