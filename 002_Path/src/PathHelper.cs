@@ -40,14 +40,15 @@ namespace Path
                     fullPath = fullPath.Substring(0, fullPath.Length - this.PathSeparator.Length);
                 }
                 int lastSepPos = fullPath.LastIndexOf(this.PathSeparator);
-                tokens[0] = fullPath.Substring(0, lastSepPos);
+                // A bare name has no parent: its parent token is empty.
+                tokens[0] = (lastSepPos >= 0) ? fullPath.Substring(0, lastSepPos) : "";
                 // Keep the separator when the parent is a root, so with "/" as separator "/c/x"
                 // splits into "/c/" and "x" rather than "/c".
-                if (IsRootPath(tokens[0] + this.PathSeparator))
+                if ((lastSepPos >= 0) && IsRootPath(tokens[0] + this.PathSeparator))
                 {
                     tokens[0] = tokens[0] + this.PathSeparator;
                 }
-                tokens[1] = fullPath.Substring(lastSepPos + 1);
+                tokens[1] = (lastSepPos >= 0) ? fullPath.Substring(lastSepPos + this.PathSeparator.Length) : fullPath;
             }
 
             return tokens;
@@ -69,8 +70,8 @@ namespace Path
         {
             string ext = "";
             int extIndex = path.LastIndexOf('.');
-            // No dot, or a dot as the last character, gives an empty extension.
-            if ((extIndex >= 0) && ((extIndex + 1) < path.Length))
+            // No dot in the file name, or a dot as the last character, gives an empty extension.
+            if ((extIndex > path.LastIndexOf(PathSeparator)) && ((extIndex + 1) < path.Length))
             {
                 ext = path.Substring(extIndex + 1);
             }

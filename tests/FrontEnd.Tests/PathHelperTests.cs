@@ -24,6 +24,7 @@ namespace FrontEnd.Tests
             Assert.Equal(new[] { "/a", "b" }, _helper.Split("/a/b/"));
             Assert.Equal(new[] { "/", "a" }, _helper.Split("/a"));
             Assert.Equal(new[] { "/", "" }, _helper.Split("/"));
+            Assert.Equal(new[] { "", "y.txt" }, _helper.Split("y.txt"));
         }
 
         [Fact]
@@ -44,6 +45,7 @@ namespace FrontEnd.Tests
             Assert.Equal("txt", _helper.GetFileExtension("/a/b.c.txt"));
             Assert.Equal("", _helper.GetFileExtension("/a/b."));
             Assert.Equal("", _helper.GetFileExtension("/a/b"));
+            Assert.Equal("", _helper.GetFileExtension("/a.d/b"));
         }
     }
 }
