@@ -1,7 +1,8 @@
 // Stand-in for the target's SSL administration (LVWSSslAdmin) and the parts of the System web
 // server's administration that the web server settings read, from the data folder's webservers/:
 // certificates.xml (the installed certificates and their keys) and csrs/ (a file an open
-// certificate signing request, in the text form the details call answers).
+// certificate signing request, in the text form the details call answers; a key-only entry has
+// no PEM).
 //   GET /LVWSSysAdmin/TargetOS          the OS attribute of servers.xml
 //   GET /LVWSSslAdmin/certificates      certificates.xml
 //   GET /LVWSSslAdmin/open_csrs         Count=N, then for each: RequestInstance=i, HandleString=csr-N,
@@ -85,7 +86,7 @@ namespace Target
 
         private static Dictionary<string, string> CsrFields(string text)
         {
-            return text.Substring(0, text.IndexOf("-----BEGIN", StringComparison.Ordinal)).Split("\r\n", StringSplitOptions.RemoveEmptyEntries)
+            return text.Split("-----BEGIN")[0].Split("\r\n", StringSplitOptions.RemoveEmptyEntries)
                 .Select(line => line.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair.Length > 1 ? pair[1] : "");
         }
 

@@ -45,6 +45,24 @@ namespace FrontEnd.Tests
         }
 
         [Fact]
+        public void APageOpensOverAHostWithoutSslElementAndAKeyOnlyRequest()
+        {
+            using (Session session = new Session("NationalInstruments.Web.WebServerConfig", "WebServerSettingsPage", "admin admin", data =>
+            {
+                string system = System.IO.Path.Combine(data, "webservers", "System.xml");
+                XElement config = XElement.Load(system);
+                config.Add(new XElement("VirtualHost", new XAttribute("HostIP", "*"), new XAttribute("HostPort", "8085"), new XAttribute("HostName", "Plain")));
+                config.Save(system);
+                File.WriteAllText(System.IO.Path.Combine(data, "webservers", "csrs", "2.txt"), "HandleNumber=csr-2\r\nFilename=/ssl/csrs/2.key\r\nCommonName=key.example.local\r\nCountryName=FR\r\n");
+            }))
+            {
+                Assert.Contains("TextBox #SystemPortTextBox \"8080\"", session.Screen);
+                session.Do("select OpenCsrsGrid key.example.local");
+                Assert.Contains("TextBlock #CsrCountryText \"FR\"", session.Screen);
+            }
+        }
+
+        [Fact]
         public void SystemPortAndSslAreAppliedAndBadPortsRefused()
         {
             _session.Do("type SystemPortTextBox 70000");
@@ -121,13 +139,13 @@ namespace FrontEnd.Tests
         {
             _session.Do("type NewCsrCommonName logger.example.local");
             _session.Do("type NewCsrCountryName US");
-            _session.Do("type NewCsrOrganizationName Test Lab");
+            _session.Do("type NewCsrOrganizationName Test & Lab");
             _session.Do("type NewCsrSubjectAltName logger.example.local");
             _session.Do("click CreateCsrButton");
             Assert.Contains("DataGridRow \"logger.example.local | /ssl/csrs/2.csr\"", _session.Screen);
             _session.Do("select OpenCsrsGrid logger.example.local");
             Assert.Contains("TextBlock #CsrCountryText \"US\"", _session.Screen);
-            Assert.Contains("TextBlock #CsrOrganizationText \"Test Lab\"", _session.Screen);
+            Assert.Contains("TextBlock #CsrOrganizationText \"Test & Lab\"", _session.Screen);
             Assert.StartsWith("-----BEGIN CERTIFICATE REQUEST-----", _session.Text("CsrTextBox"));
             Assert.EndsWith("-----END CERTIFICATE REQUEST-----", _session.Text("CsrTextBox"));
             Assert.True(File.Exists(System.IO.Path.Combine(_session.Data, "webservers", "csrs", "2.txt")));

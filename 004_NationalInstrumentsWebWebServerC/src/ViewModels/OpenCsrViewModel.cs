@@ -6,6 +6,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
     using System.IO;
     using System.Net;
     using System.Text.RegularExpressions;
+    using System.Windows.Browser;
     using System.Windows.Threading;
     using NationalInstruments.Security.Authentication.Client;
 
@@ -112,6 +113,8 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                         var sr = new StreamReader(stream);
                         var result = sr.ReadToEnd();
                     }
+
+                    response1.Close();
                 }
             }
             finally
@@ -320,12 +323,20 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         {
             // The reply is expected to hold a key/value header followed by the CSR's PEM block.
             var startOfPEM = result.IndexOf("-----BEGIN CERTIFICATE REQUEST-----");
-            var pemAndBeyond = result.Substring(startOfPEM);
-            // CsrText keeps the text from the BEGIN marker up to, but not including, the last
-            // "END" in the reply.
-            var endOfPEM = pemAndBeyond.LastIndexOf("END");
-            var pem = pemAndBeyond.Substring(0, endOfPEM);
-            CsrText = pem.Trim();
+            if (startOfPEM >= 0)
+            {
+                var pemAndBeyond = result.Substring(startOfPEM);
+                // CsrText keeps the text from the BEGIN marker up to, but not including, the last
+                // "END" in the reply.
+                var endOfPEM = pemAndBeyond.LastIndexOf("END");
+                var pem = pemAndBeyond.Substring(0, endOfPEM);
+                CsrText = pem.Trim();
+            }
+            else
+            {
+                // A reply without the marker, such as a key-only entry, is all header.
+                startOfPEM = result.Length + 1;
+            }
 
             // The header is everything before the marker, minus the single character just before
             // it.
@@ -390,15 +401,15 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         /// <returns>The serialized CSR.</returns>
         public string SerializeCsrForPOST()
         {
-            // Fields appear in a fixed order joined by '&', with values inserted as they are,
-            // without URL encoding. A null field appears as an empty value.
-            string result = "CommonName=" + CommonName + "&";
-            result += "CountryName=" + CountryName + "&";
-            result += "StateOrProvinceName=" + StateName + "&";
-            result += "LocalityName=" + LocalityName + "&";
-            result += "OrganizationName=" + OrganizationName + "&";
-            result += "OrganizationalUnitName=" + OrganizationalUnitName + "&";
-            result += "SubjectAltName=" + SubjectAltName;
+            // Fields appear in a fixed order joined by '&', with values URL encoded so that an
+            // '&' or '=' in them stays in its field. A null field appears as an empty value.
+            string result = "CommonName=" + HttpUtility.UrlEncode(CommonName) + "&";
+            result += "CountryName=" + HttpUtility.UrlEncode(CountryName) + "&";
+            result += "StateOrProvinceName=" + HttpUtility.UrlEncode(StateName) + "&";
+            result += "LocalityName=" + HttpUtility.UrlEncode(LocalityName) + "&";
+            result += "OrganizationName=" + HttpUtility.UrlEncode(OrganizationName) + "&";
+            result += "OrganizationalUnitName=" + HttpUtility.UrlEncode(OrganizationalUnitName) + "&";
+            result += "SubjectAltName=" + HttpUtility.UrlEncode(SubjectAltName);
             return result;
         }
         #region Properties

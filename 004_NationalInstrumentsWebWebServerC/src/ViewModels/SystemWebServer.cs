@@ -186,7 +186,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
             if (model.VirtualHost != null && model.VirtualHost.Length > 0)
             {
                 // A host named "SSL" wins; otherwise the first host with SSL enabled is used. A
-                // host with a null SSL element in the second loop would throw.
+                // host without an SSL element is passed over in the second loop.
                 foreach (WebServerConfigVirtualHost host in model.VirtualHost)
                 {
                     if (host.HostName == "SSL")
@@ -199,7 +199,7 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
                 {
                     foreach (WebServerConfigVirtualHost host in model.VirtualHost)
                     {
-                        if (host.SSL.Enabled)
+                        if (host.SSL != null && host.SSL.Enabled)
                         {
                             hostModel = host;
                             break;
