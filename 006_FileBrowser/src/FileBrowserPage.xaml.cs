@@ -285,7 +285,11 @@ namespace FileBrowser
             {
                 _doubleClickTimer.Stop();
                 FileNodeInfo fni = (FileNodeInfo)grid.SelectedItem;
-                if (fni.NodeType == FileNodeInfo.Nodetype.Folder)
+                if (fni == null)
+                {
+                    // A double click on empty space or a header, with no row selected, opens nothing.
+                }
+                else if (fni.NodeType == FileNodeInfo.Nodetype.Folder)
                 {
                     StartFileDetailsNavigation(fni.FullPath);
                 }
@@ -669,6 +673,7 @@ namespace FileBrowser
                     response.Close();
                 }
 
+                _mainViewModel.Updating = false;
                 return;
             }
 
@@ -786,6 +791,7 @@ namespace FileBrowser
                 {
                     response.Close();
                 }
+                _mainViewModel.Updating = false;
                 return;
             }
 
@@ -1003,6 +1009,10 @@ namespace FileBrowser
             if (errorCode != 0)
             {
                 MessageBox.Show(StringLibrary.ErrorDialogMessageText + errorString, StringLibrary.ErrorDialogTitleText, MessageBoxButton.OK);
+                if (response != null)
+                {
+                    response.Close();
+                }
                 return;
             }
 

@@ -57,6 +57,8 @@ namespace FrontEnd.Tests
         public void DoubleClickOpensAFolderEditsATextFileAndDownloadsOtherFiles()
         {
             Open("/files/data");
+            // With no row selected, a double click opens nothing.
+            Assert.DoesNotContain("unhandled exception", _session.Do("dblclick _fileDetailsGrid"));
             _session.Do("select _fileDetailsGrid /files/data/logs");
             _session.Do("dblclick _fileDetailsGrid");
             Assert.Contains("DataGridRow \"/files/data/logs/app.log | 8 | ", _session.Screen);
