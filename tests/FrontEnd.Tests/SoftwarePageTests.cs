@@ -134,6 +134,32 @@ namespace FrontEnd.Tests
         }
 
         [Fact]
+        public void AHiddenAddonThatAnotherChosenAddonNeedsStaysWhenOneUsingItIsDropped()
+        {
+            _session.Dispose();
+            _session = new Session("NationalInstruments.Config.Software", "MainPage", "admin admin", data =>
+                File.WriteAllText(System.IO.Path.Combine(data, "software", "repositories", "Hidden.xml"), new XElement("REPOSITORY",
+                    new XElement("SOFTPKG", new XAttribute("NAME", "a"), new XAttribute("VERSION", "1.0"), new XAttribute("TYPE", "VISIBLE"), new XElement("TITLE", "Alpha")),
+                    new XElement("SOFTPKG", new XAttribute("NAME", "b"), new XAttribute("VERSION", "1.0"), new XAttribute("TYPE", "VISIBLE"), new XElement("TITLE", "Beta"),
+                        new XElement("DEPENDENCY", new XAttribute("NAME", "a")), new XElement("DEPENDENCY", new XAttribute("NAME", "h"))),
+                    new XElement("SOFTPKG", new XAttribute("NAME", "c"), new XAttribute("VERSION", "1.0"), new XAttribute("TYPE", "VISIBLE"), new XElement("TITLE", "Gamma"),
+                        new XElement("DEPENDENCY", new XAttribute("NAME", "h"))),
+                    new XElement("SOFTPKG", new XAttribute("NAME", "h"), new XAttribute("VERSION", "1.0"), new XElement("TITLE", "Helper")),
+                    new XElement("SOFTWARESET", new XAttribute("NAME", "set"), new XAttribute("VERSION", "1.0"), new XElement("TITLE", "Helper Set"),
+                        new[] { "a", "b", "c" }.Select(name => new XElement("STACKITEM", new XAttribute("NAME", name), new XAttribute("VERSION", "1.0"), new XAttribute("TYPE", "ADDON"))),
+                        new XElement("STACKITEM", new XAttribute("NAME", "h"), new XAttribute("VERSION", "1.0"), new XAttribute("TYPE", "ADDON"), new XAttribute("HIDE", "YES")))).ToString()));
+            _session.Do("type InstalledSoftwarePage_RTRepoTextBox Hidden");
+            _session.Do("click InstalledSoftwarePage_AddRemoveSoftwareButton");
+            _session.Do("check InstallOptionsPage_InstallRSSOption");
+            _session.Do("click InstallOptionsPage_NextButton");
+            _session.Do("check Gamma");
+            _session.Do("check Beta");
+            _session.Do("uncheck Alpha");
+            Assert.Contains("TreeViewItem \"Beta\" [ ]", _session.Screen);
+            Assert.Contains("TreeViewItem \"Gamma\" [x]", _session.Screen);
+        }
+
+        [Fact]
         public void UninstallingAllSoftware()
         {
             _session.Do("click InstalledSoftwarePage_AddRemoveSoftwareButton");

@@ -148,9 +148,9 @@ namespace NationalInstruments.Config.Software.Models
                             RequestSelectOnDependents(select, true);
                         }
                         RequestSelectOnDependencies(select, false);
-                        // Hidden dependencies inherit the demand, while visible dependencies are
-                        // only asked.
-                        RequestSelectOnHiddenDependencies(select, demand);
+                        // Hidden dependencies, like visible ones, are only asked, so one that
+                        // another selected add-on still needs stays.
+                        RequestSelectOnHiddenDependencies(select, false);
                         this.OnPropertyChanged("SelectedForUpdate");
                     }
                 }

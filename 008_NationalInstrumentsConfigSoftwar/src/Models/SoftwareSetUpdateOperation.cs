@@ -283,13 +283,16 @@ namespace NationalInstruments.Config.Software.Models
                 }
             }
 
-            // With no visible addons, Dependents stays empty and HasAvailableAddons keeps its
-            // earlier value.
+            // With no visible addons, Dependents stays empty and HasAvailableAddons turns false.
             if (AvailableAddons.Count > 0)
             {
                 AvailableAddons.Sort();
                 this.Dependents.AddRange(AvailableAddons);
                 HasAvailableAddons = true;
+            }
+            else
+            {
+                HasAvailableAddons = false;
             }
         }
 

@@ -423,8 +423,10 @@ namespace NationalInstruments.Config.Software.Models
                     case GeneralInstallUninstallErrorCode.BuffOverflow:
                         return StringLibrary.InstallUninstall_k_buff_overflow_ErrorStatement;
                     case GeneralInstallUninstallErrorCode.IOError:
-                        return StringLibrary.InstallUninstall_k_no_rtimages_folder_ErrorStatement;
+                        return StringLibrary.InstallUninstall_k_io_error_ErrorStatement;
                     case GeneralInstallUninstallErrorCode.NoRTImagesFolder:
+                        return StringLibrary.InstallUninstall_k_no_rtimages_folder_ErrorStatement;
+                    case GeneralInstallUninstallErrorCode.NoRTImagesRegistry:
                         return StringLibrary.InstallUninstall_k_no_rtimages_registry_ErrorStatement;
                 }
             }

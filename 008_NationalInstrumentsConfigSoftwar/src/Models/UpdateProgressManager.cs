@@ -400,12 +400,13 @@ namespace NationalInstruments.Config.Software.Models
             }
             catch (WebException webEx)
             {
-                // 502 and 404 here mean the device went offline. During an update that means a
-                // reboot, so polling continues.
-                HttpStatusCode statusCode = (webEx.Response as HttpWebResponse).StatusCode;
+                // 502 and 404 here, or no answer at all, mean the device went offline. During an
+                // update that means a reboot, so polling continues.
+                HttpWebResponse errorResponse = webEx.Response as HttpWebResponse;
+                HttpStatusCode? statusCode = errorResponse == null ? (HttpStatusCode?)null : errorResponse.StatusCode;
 
                 // The existence of these values indicates that the device has lost its connection
-                if (statusCode == HttpStatusCode.BadGateway || statusCode == HttpStatusCode.NotFound)
+                if (statusCode == null || statusCode == HttpStatusCode.BadGateway || statusCode == HttpStatusCode.NotFound)
                 {
                     if (UpdateInProgress || ExpectingUpdate)
                     {
@@ -591,21 +592,21 @@ namespace NationalInstruments.Config.Software.Models
                 XElement componentElement = softwareUpdateElement.Element("Component");
 
                 uint componentOrderInt;
-                uint.TryParse((string)componentElement.Attribute("Order"), out componentOrderInt);
+                uint.TryParse(componentElement == null ? null : (string)componentElement.Attribute("Order"), out componentOrderInt);
 
                 ComponentOrder = componentOrderInt;
 
                 // TotalComponents 3 gives ProgressMaximum 4, and the text shows the order out of
-                // 3, not 4.
-                CurrentComponentStatement = string.Format(StringLibrary.CurrentComponentWithOrderStatement,
+                // 3, not 4. Without a Component element there is no component to name.
+                CurrentComponentStatement = componentElement == null ? null : string.Format(StringLibrary.CurrentComponentWithOrderStatement,
                     (string)componentElement.Attribute("Title"), ComponentOrder, ProgressMaximum - 1);
 
                 XElement statusElement = componentElement ==  null ? null : componentElement.Element("Status");
 
-                StatusId = MapStatusIdToMessage((string)statusElement.Attribute("Id"));
+                StatusId = MapStatusIdToMessage(statusElement == null ? null : (string)statusElement.Attribute("Id"));
 
                 // Get the args
-                var args = (from argElement in statusElement.Elements("Arg") select argElement.Value).ToArray();
+                var args = statusElement == null ? new string[0] : (from argElement in statusElement.Elements("Arg") select argElement.Value).ToArray();
 
                 // Missing Arg elements become empty strings, not null, so the format arguments
                 // always hold text.
@@ -699,7 +700,7 @@ namespace NationalInstruments.Config.Software.Models
         {
             string actionType = (string)lastElement.Attribute("ActionType");
 
-            _currentUpdateTimeStamp = ParseTimeStamp((string)lastElement.Attribute("StartTime"));
+            _currentUpdateTimeStamp = ParseTimeStamp((string)lastElement.Attribute("StopTime"));
             CurrentUpdateTimeStatement = string.Format(StringLibrary.CurrentUpdateEndTimeStatement, _currentUpdateTimeStamp);
 
             if (actionType == ActionTypeSoftwareUpdate)
