@@ -793,6 +793,8 @@ namespace NationalInstruments.Web
                     (int)webResp.StatusCode + " " + webResp.StatusDescription,
                     null,
                     status.UserState);
+                // The error response was read for its status alone, so it is closed here.
+                webResp.Close();
             }
             catch (Exception ex)
             {
