@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml.Linq;
 using Xunit;
@@ -26,6 +27,20 @@ namespace FrontEnd.Tests
                 Assert.Contains("DataGridRow \"Calculator | Running\"", screen);
                 Assert.Contains("DataGridRow \"Logger | Paused\"", screen);
                 Assert.DoesNotContain("ErrorDisplay", screen);
+            }
+
+            // The signed date reads the same under a culture with another calendar.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                using (Session session = new Session("WebServicesManagement", "WebServicesManagementPage", "admin admin"))
+                {
+                    Assert.Contains("DataGridRow \"Calculator | Running\"", session.Screen);
+                }
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -38,7 +39,7 @@ namespace WebServicesManagement.Models
         {
             // Generate a timestamp for the signing purposes
             signDt = signDt.ToUniversalTime();
-            string timestamp = signDt.ToString("yyyy-MM-dd HH:mm:ssZ");
+            string timestamp = signDt.ToString("yyyy-MM-dd HH:mm:ssZ", CultureInfo.InvariantCulture);
 
             // retrieve access id as a string
             string accessId = Convert.ToBase64String(AccessID);

@@ -540,11 +540,11 @@ namespace WebServicesManagement.Views
 
         private void HeadersCellEditEnded(object sender, DataGridCellEditEndedEventArgs e)
         {
-            // Only a committed name cell re-enables Add and Submit. Focus then moves to the value
-            // cell of the same row.
+            // Only a name cell left without a validation error re-enables Add and Submit. Focus
+            // then moves to the value cell of the same row.
             if (_headersDataGrid.Columns[0].Equals(e.Column))
             {
-                DataValid = true;
+                DataValid = _errorCount == 0;
                 Header lastEditedHeader = (Header)_headersDataGrid.SelectedItem;
                 FocusOnCell(lastEditedHeader, 1);
             }
