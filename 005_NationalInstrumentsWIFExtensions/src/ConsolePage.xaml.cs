@@ -25,6 +25,9 @@ namespace NationalInstruments.WIF.Extensions.Console
         private System.Windows.Threading.DispatcherTimer _timer = new System.Windows.Threading.DispatcherTimer();
         private NIAuthenticator _authClient = NIAuthenticator.Instance;
         private uint _pos = 0;
+        // True from the start of a console request until its answer is read, so that a tick
+        // in between does not ask again from the same position.
+        private bool _requestPending;
         private Cookie _shellCookie;
 
         /// <CodeGenSummary Revision="1">
@@ -89,7 +92,10 @@ namespace NationalInstruments.WIF.Extensions.Console
         /// </CodeSummary>
         private void TimerTick(object sender, EventArgs e)
         {
-            GetMoreConsoleOutput();
+            if (!_requestPending)
+            {
+                GetMoreConsoleOutput();
+            }
         }
 
         protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
@@ -138,11 +144,14 @@ namespace NationalInstruments.WIF.Extensions.Console
                 // culture keeps the number as plain digits.
                 WebRequest request = _authClient.CreateWebRequest(new Uri(App.HttpScheme + App.ServerIP + "/" + Services.ServiceName + "/" + Services.ConsoleMethodName + "?pos=" + _pos.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                 // The request is passed as the async state so the callback can end it.
+                _requestPending = true;
                 request.BeginGetResponse(new AsyncCallback(GetMoreConsoleOutputComplete), request);
             }
             catch (Exception)
             {
-                // Do nothing as this will end read polling on failure
+                // A request that cannot be made ends read polling
+                _requestPending = false;
+                DisableAutoRefresh();
             }
         }
 
@@ -236,6 +245,8 @@ namespace NationalInstruments.WIF.Extensions.Console
                 {
                     responseStream.Close();
                 }
+
+                _requestPending = false;
             }
         }
     }
