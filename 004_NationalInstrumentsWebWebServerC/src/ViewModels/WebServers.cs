@@ -306,6 +306,11 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
 
         private void Failed(WebException e, Action failed)
         {
+            // An error response is shown by its message alone.
+            if (e.Response != null)
+            {
+                e.Response.Close();
+            }
             _dispatcherObj.Dispatcher.BeginInvoke(() =>
             {
                 if (failed != null)

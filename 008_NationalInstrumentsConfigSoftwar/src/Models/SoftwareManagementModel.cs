@@ -369,6 +369,11 @@ namespace NationalInstruments.Config.Software.Models
                 {
                     HttpWebResponse response = e.Response as HttpWebResponse;
                     HttpStatusCode status = response == null ? 0 : response.StatusCode;
+                    // The error response is read for its status alone.
+                    if (response != null)
+                    {
+                        response.Close();
+                    }
                     string message = status == HttpStatusCode.NotFound ? notFoundMessage : unknownMessage;
                     if (status == HttpStatusCode.Unauthorized || status == HttpStatusCode.Forbidden)
                     {
