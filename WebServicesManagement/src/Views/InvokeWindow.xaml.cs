@@ -81,7 +81,7 @@ namespace WebServicesManagement.Views
                 switch (c)
                 {
                     // Space, given as its code.
-                    case (char)32:
+                    case ' ':
                     case '"':
                     case '(':
                     case ')':
@@ -852,13 +852,13 @@ namespace WebServicesManagement.Views
                             (NIAuthenticator.LoginCompletedEventHandler)evtArgs.UserState;
 
                         // Login succeeded. Send the request.
-                        if ((int)evtArgs.Code == 200)
+                        if (evtArgs.Code == HttpStatusCode.OK)
                         {
                             MakeRequest_CreateRequest(ar, callback, httpMethod, contentType, content,
                                 niAuth, requestUri, headers);
                         }
                         // Login failed
-                        else if ((int)evtArgs.Code == 400 || (int)evtArgs.Code == 403)
+                        else if (evtArgs.Code == HttpStatusCode.BadRequest || evtArgs.Code == HttpStatusCode.Forbidden)
                         {
                             // Update the UI
                             Deployment.Current.Dispatcher.BeginInvoke(() =>

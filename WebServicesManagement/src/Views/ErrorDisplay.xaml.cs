@@ -65,8 +65,7 @@ namespace WebServicesManagement.Views
         {
             get
             {
-                string retVal = "";
-                return retVal;
+                return "";
             }
         }
 

@@ -29,7 +29,7 @@ namespace WebServicesManagement.Controls
         {
             SelectedItemsList = new ObservableCollection<object>();
 
-            SelectionChanged += (param0, param1) =>
+            SelectionChanged += (sender, e) =>
                 {
                     SelectedItemsList.Clear();
 
