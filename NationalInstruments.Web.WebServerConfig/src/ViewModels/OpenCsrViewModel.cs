@@ -102,19 +102,17 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
             {
                 // An HTTP error status arrives here as a WebException. It is not rethrown, so the
                 // finally block still refreshes the parent.
-                var response1 = e.Response as HttpWebResponse;
-                var message = e.Message;
-                if (response1 != null)
+                var errorResponse = e.Response as HttpWebResponse;
+                if (errorResponse != null)
                 {
-                    var status = response1.StatusCode;
-                    var stream = response1.GetResponseStream();
+                    var stream = errorResponse.GetResponseStream();
                     if (stream != null)
                     {
                         var sr = new StreamReader(stream);
                         var result = sr.ReadToEnd();
                     }
 
-                    response1.Close();
+                    errorResponse.Close();
                 }
             }
             finally
@@ -211,12 +209,12 @@ namespace NationalInstruments.Web.WebServerConfig.ViewModels
         /// on the server.
         /// </summary>
         /// <param name="handleNumber">The handle number.</param>
-        /// <param name="distpatcher">The distpatcher.</param>
-        public OpenCsrViewModel(int handleNumber, Dispatcher distpatcher)
+        /// <param name="dispatcher">The dispatcher.</param>
+        public OpenCsrViewModel(int handleNumber, Dispatcher dispatcher)
         {
             // Fields other than HandleNumber stay null until the server's reply is parsed on the
             // dispatcher.
-            _dispatcher = distpatcher;
+            _dispatcher = dispatcher;
             HandleNumber = handleNumber;
             RetrieveFullCsrInfo();
         }
