@@ -1311,7 +1311,7 @@ namespace FileBrowser
                 IEnumerable<string> sourceFileNames = sourceFiles.Select(file => file.FullPath);
 
                 // This next bit creates a string array containing all the target path and file names
-                IEnumerable<string> targetFileNames = sourceFiles.Select(file2 => App.PathHelper.Join(targetDirectory, file2.NodeName));
+                IEnumerable<string> targetFileNames = sourceFiles.Select(file => App.PathHelper.Join(targetDirectory, file.NodeName));
 
                 FilesystemClient client = new FilesystemClient(_authClient.CreateWebRequest, _authClient.Username, _authClient.Password);
                 client.MoveFilesAsync(App.HttpScheme, App.ServerIP, sourceFileNames.ToArray(), targetFileNames.ToArray(), ClipboardOperationComplete);
