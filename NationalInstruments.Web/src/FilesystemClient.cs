@@ -339,7 +339,7 @@ namespace NationalInstruments.Web
 
             // The first failure stops the chain. Paths after the failing index are never
             // attempted, and earlier deletes are not undone.
-            if (errorCode != 0)
+            if (errorCode != ERROR_SUCCESS)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(
                     info.DoneCallback,
@@ -501,7 +501,7 @@ namespace NationalInstruments.Web
 
             // The first failed move ends the sequence. Files already moved stay at their
             // destinations, and later pairs are not attempted.
-            if (errorCode != 0)
+            if (errorCode != ERROR_SUCCESS)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(
                     info.DoneCallback,
@@ -631,7 +631,7 @@ namespace NationalInstruments.Web
             IntermediateCallbackInfo info = state as IntermediateCallbackInfo;
 
             // Copies stop at the first error. Files copied before it remain on the server.
-            if (errorCode != 0)
+            if (errorCode != ERROR_SUCCESS)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(
                     info.DoneCallback,
