@@ -59,32 +59,32 @@ namespace NationalInstruments.Config.Software.Models {
         /// </summary>
         public event PropertyChangedEventHandler PropertyChanged {
             add {
-                PropertyChangedEventHandler handler2;
-                PropertyChangedEventHandler _propertyChangedHandlersOriginal = _propertyChangedHandlers;
+                PropertyChangedEventHandler previousHandlers;
+                PropertyChangedEventHandler currentHandlers = _propertyChangedHandlers;
                 do {
-                    handler2 = _propertyChangedHandlersOriginal;
+                    previousHandlers = currentHandlers;
                     // Lock-free add: CompareExchange installs the combined list only if no other
                     // thread changed the field since it was read; otherwise the returned value is
                     // retried.
-                    _propertyChangedHandlersOriginal = System.Threading.Interlocked.CompareExchange(
+                    currentHandlers = System.Threading.Interlocked.CompareExchange(
                         ref _propertyChangedHandlers,
-                        (PropertyChangedEventHandler)Delegate.Combine(handler2, value),
-                        _propertyChangedHandlersOriginal);
-                } while (_propertyChangedHandlersOriginal != handler2);
+                        (PropertyChangedEventHandler)Delegate.Combine(previousHandlers, value),
+                        currentHandlers);
+                } while (currentHandlers != previousHandlers);
             }
 
             remove {
-                PropertyChangedEventHandler handler2;
-                PropertyChangedEventHandler _propertyChangedHandlersOriginal = _propertyChangedHandlers;
+                PropertyChangedEventHandler previousHandlers;
+                PropertyChangedEventHandler currentHandlers = _propertyChangedHandlers;
                 do {
-                    handler2 = _propertyChangedHandlersOriginal;
+                    previousHandlers = currentHandlers;
                     // Same retry loop as add, so a concurrent subscribe or unsubscribe is never
                     // lost.
-                    _propertyChangedHandlersOriginal = System.Threading.Interlocked.CompareExchange(
+                    currentHandlers = System.Threading.Interlocked.CompareExchange(
                         ref _propertyChangedHandlers,
-                        (PropertyChangedEventHandler)Delegate.Remove(handler2, value),
-                        _propertyChangedHandlersOriginal);
-                } while (_propertyChangedHandlersOriginal != handler2);
+                        (PropertyChangedEventHandler)Delegate.Remove(previousHandlers, value),
+                        currentHandlers);
+                } while (currentHandlers != previousHandlers);
             }
         }
 

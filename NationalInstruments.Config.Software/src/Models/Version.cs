@@ -62,7 +62,7 @@ namespace NationalInstruments.Config.Software.Models
         public int CompareTo(Version other)
         {
             // Any version compares greater than null.
-            return other == null ? (int)1 : CompareTo(other.VersionArray);
+            return other == null ? 1 : CompareTo(other.VersionArray);
         }
 
         /// <summary>
